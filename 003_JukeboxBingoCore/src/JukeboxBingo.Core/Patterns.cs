@@ -50,7 +50,7 @@ public static class NumberPatterns
 public static class NumberRules
 {
     public static bool ActiveColumn(Settings settings, int column) =>
-        !settings.MarkNumberPattern || !NumberPatterns.Values.TryGetValue(settings.NumberPattern ?? "", out var bits) || !bits.Contains('1')
+        !settings.MarkNumberPattern || !NumberPatterns.Values.TryGetValue(settings.NumberPattern ?? "", out var bits) || bits.All(c => c == '0')
         || Enumerable.Range(0, 5).Any(row => bits[row * 5 + column] != '0');
 
     public static IEnumerable<int> Allowed(Settings settings) =>

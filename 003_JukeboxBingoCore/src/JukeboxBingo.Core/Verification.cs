@@ -34,7 +34,7 @@ public sealed class CardSet
         while (!parser.EndOfData)
         {
             var f = parser.ReadFields()!;
-            if (f.Length != 6) throw new System.IO.InvalidDataException($"Verification line {parser.LineNumber - 1L} must contain six fields.");
+            if (f.Length != 6) throw new System.IO.InvalidDataException($"Verification line {set.Cells.Count + 1} must contain six fields.");
             set.Cells.Add(new CardCell(int.Parse(f[0], CultureInfo.InvariantCulture), int.Parse(f[1], CultureInfo.InvariantCulture), f[2],
                 int.Parse(f[3], CultureInfo.InvariantCulture), int.Parse(f[4], CultureInfo.InvariantCulture), DecodeCaption(f[5])));
         }
