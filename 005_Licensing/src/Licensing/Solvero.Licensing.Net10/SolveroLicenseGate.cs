@@ -299,7 +299,12 @@ public static class SolveroLicenseGate
         var saved = LoadAccountCode(options.ProductId);
         if (!string.IsNullOrWhiteSpace(saved)) return saved;
         if (!options.RequireAccountCode) return "";
+        return AskAccountCode(options);
+    }
 
+    // The WPF dialog stands in its own method, so the check above also runs where WPF cannot load (the Linux tests).
+    private static string AskAccountCode(SolveroLicenseOptions options)
+    {
         var dialog = new AccountCodeDialog(options);
         return dialog.ShowDialog() == true ? dialog.AccountCode : "";
     }
