@@ -7,6 +7,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.IO;
 using JukeboxBingo.Core;
+using JukeboxBingo.Presentation;
 using Button = System.Windows.Controls.Button;
 using Grid = System.Windows.Controls.Grid;
 using Image = System.Windows.Controls.Image;

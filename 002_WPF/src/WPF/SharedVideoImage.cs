@@ -18,7 +18,7 @@ public sealed class SharedVideoImage : IDisposable
     {
         int width = 0, height = 0, stride = 0;
         long timestamp = 0;
-        if (!frames.Read(ref sequence, ref pixels, ref width, ref height, ref stride, ref timestamp))
+        if (!frames.Read(ref sequence, ref pixels, out width, out height, out stride, out timestamp))
             return false;
         if (Image is null || Image.PixelWidth != width || Image.PixelHeight != height)
             Image = new(width, height, 96, 96, System.Windows.Media.PixelFormats.Bgr32, null);
