@@ -27,7 +27,7 @@ public static class LegacyColorPicker
             ChooseColorInfo info = new()
             {
                 Size = Marshal.SizeOf<ChooseColorInfo>(), Owner = new WindowInteropHelper(owner()).Handle,
-                Result = ToColorRef(((SolidColorBrush)Ui.Brush(current())).Color), Custom = custom, Flags = RgbInit | FullOpen
+                Result = ToColorRef(Ui.Color(current())), Custom = custom, Flags = RgbInit | FullOpen
             };
             if (!ChooseColor(ref info)) return;
             Color color = FromColorRef(info.Result);
