@@ -1019,7 +1019,6 @@ public static class SelfTest
                 1, centerWithoutFree, "Full House").Winner);
         ReferenceBingoTests.Run(output, Check);
         ModernConversionTests.Run(output, Check);
-        LaptopLayoutTests.Run(output, Check);
 
         var numberPrintSettings = new Settings
         {

@@ -448,6 +448,6 @@ public partial class MainWindow : Window
         if (modernTheme is null) return;
         Brush page = (Brush)modernTheme["PageBrush"], panel = (Brush)modernTheme["PanelBrush"], ink = (Brush)modernTheme["TextBrush"];
         HashSet<DependencyObject> seen = [];
-        Visit(surface, false, false, page, panel, ink, seen);
+        var pass = new ThemePass { seen = seen, page = page, panel = panel, ink = ink }; ApplyTheme(surface, false, false, ref pass);
     }
 }

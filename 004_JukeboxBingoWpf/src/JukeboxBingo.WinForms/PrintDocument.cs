@@ -18,7 +18,7 @@ public static class Cards
     public static string CenteredFooterText(string value) =>
         string.Join("\n", value.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n').Select(line => line.Trim()));
 
-    public static FrameworkElement Visual(CardSet set, int card, Settings settings, bool numbered,
+    public static FrameworkElement Visual(CardSet set, int card, Settings settings, bool numbered = false,
         double width = 720, double height = 480)
     {
         if (!numbered) return JukeboxVisual(set, card, settings, width, height);

@@ -33,7 +33,7 @@ public partial class MainWindow : Window
             if(selection.Count<2){MessageBox.Show(dialog,"Select at least two patterns.","Progressive Play");return;}
             var order=selection.Select((_,i)=>i+1).ToArray(); order[^1]=ordered.Items.Count;
             SaveProgressivePlan(selection.ToArray(),order);
-            MainWindow.MessageBox.Success(dialog,"Progressive Play pattern order saved.");
+            status.Text="Progressive Play pattern order saved.";
             dialog.Close();
         };
         var cancel=Ui.Button("Cancel",dialog.Close);
@@ -53,6 +53,15 @@ public partial class MainWindow : Window
         var form=new Grid();form.ColumnDefinitions.Add(new());form.ColumnDefinitions.Add(new());form.Children.Add(orderPanel);Grid.SetColumn(orderControls,1);form.Children.Add(orderControls);
         var body=Ui.Stack(form,Ui.Row(save,cancel)); body.Margin=new Thickness(16);
         ((ScrollViewer)dialog.Content).Content=body; dialog.Resources=Resources; RefreshOrder(); return dialog;
+    }
+    private List<string> CurrentProgressivePlan()
+    {
+        var plan=Settings.ProgressivePatternPlan.Where(name=>ProgressivePlay.AvailablePatterns.Contains(name)).Distinct().ToList();
+        return plan.Count>=2?plan:["1 Line (H,V,D)","X Pattern","Blackout"];
+    }
+    private void SaveProgressivePlan(string[] patterns,int[] order)
+    {
+        Settings.ProgressivePatternPlan=patterns.Zip(order).OrderBy(item=>item.Second).Select(item=>item.First).ToList();Save();UpdateProgressivePlanControls();
     }
     private void AdvanceProgressiveAfterWinner()
     {
@@ -158,8 +167,8 @@ public partial class MainWindow : Window
     private void BuildTieAdvanced()
     {
         if(Settings.TieStyle is not"Light" and not"Dark"){Settings.TieStyle="Dark";Store.Save("settings",Settings);}
-        var slow=Ui.Check("Stop Slowly",Settings.TieSlowStop),flash=Ui.Check("Flash",Settings.TieFlash);
-        var style=Ui.Combo(["Light","Dark"],Settings.TieStyle,180),runColor=Ui.Input(Settings.TieRunColor,120),endColor=Ui.Input(Settings.TieEndColor,120);
+        CheckBox slow=Ui.Check("Stop Slowly",Settings.TieSlowStop),flash=Ui.Check("Flash",Settings.TieFlash);
+        var style=Ui.Combo(["Light","Dark"],Settings.TieStyle,180);TextBox runColor=Ui.Input(Settings.TieRunColor,120),endColor=Ui.Input(Settings.TieEndColor,120);
         var loop=Ui.Combo(["Accordion","Bongo","Creepy","e-Piano","Guitar","None","Robotic","Synth","Tick"],Settings.TieLoopSound,180);
         var stop=Ui.Combo(["Ball Game","Harp","Harpsichord","None","Winner"],Settings.TieStopSound,180);
         var slowSound=Ui.Combo(["Alien","Descend","Harp","Harpsichord","None","WupWup"],Settings.TieSlowSound,180);

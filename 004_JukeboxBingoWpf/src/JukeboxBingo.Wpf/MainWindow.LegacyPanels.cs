@@ -15,12 +15,12 @@ public partial class MainWindow
         var map = new Dictionary<string, FrameworkElement>();
         var dialog = new Window { Title = "Bingo Options", Width = 1061, Height = 644, Owner = IsVisible ? this : null, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         LegacyLayout layout = null!;
-        var folder = Ui.Input(Settings.BingoFolder, 180); folder.LostKeyboardFocus += (_, _) => Guard(() => { Settings.BingoFolder = folder.Text; Save(); LoadSongs(); }); map["TextBox1"] = folder;
-        map["Button2"] = Ui.Button("...", () => Guard(() => new WinForms.FolderBrowserDialog { Description = "Select Bingo Music Folder", ShowNewFolderButton = true, SelectedPath = folder.Text }.TryClosed(d => { folder.Text = d.SelectedPath; Settings.BingoFolder = d.SelectedPath; Save(); LoadSongs(); })));
-        var cue = Slider("TrackBar_startsongpercent", Settings.StartPercent, 0, 80, "Label_startsongpercent", " %", v => Settings.StartPercent = v);
-        var clip = Slider("TrackBar_playsongforseconds", Settings.ClipSeconds, 5, 60, "Label_playsongforseconds", " seconds", v => Settings.ClipSeconds = v);
-        var fi = Slider("TrackBar_fadein", Settings.FadeInSeconds, 1, 5, "Label_fadeinseconds", " seconds", v => Settings.FadeInSeconds = v);
-        var fo = Slider("TrackBar_fadeout", Settings.FadeOutSeconds, 1, 5, "Label_fadeoutseconds", " seconds", v => Settings.FadeOutSeconds = v);
+        var folder = Ui.Input(Settings.BingoFolder, 180); folder.LostKeyboardFocus += (_, _) => Guard(() => { Settings.BingoFolder = folder.Text; Save(); }); map["TextBox1"] = folder;
+        map["Button2"] = Ui.Button("...", () => Guard(() => new WinForms.FolderBrowserDialog { Description = "Select Bingo Music Folder", ShowNewFolderButton = true, SelectedPath = folder.Text }.TryClosed(d => { folder.Text = d.SelectedPath; Settings.BingoFolder = d.SelectedPath; Save(); })));
+        var cue = LegacySlider(map, "TrackBar_startsongpercent", Settings.StartPercent, 0, 80, "Label_startsongpercent", " %", v => Settings.StartPercent = v);
+        var clip = LegacySlider(map, "TrackBar_playsongforseconds", Settings.ClipSeconds, 5, 60, "Label_playsongforseconds", " seconds", v => Settings.ClipSeconds = v);
+        var fi = LegacySlider(map, "TrackBar_fadein", Settings.FadeInSeconds, 1, 5, "Label_fadeinseconds", " seconds", v => Settings.FadeInSeconds = v);
+        var fo = LegacySlider(map, "TrackBar_fadeout", Settings.FadeOutSeconds, 1, 5, "Label_fadeoutseconds", " seconds", v => Settings.FadeOutSeconds = v);
         CheckBox random = Option("", Settings.RandomStart, v => Settings.RandomStart = v);
         CheckBox fadeIn = Option("", Settings.FadeIn, v => Settings.FadeIn = v), fadeOut = Option("", Settings.FadeOut, v => Settings.FadeOut = v);
         map["CheckBox_randomstartposition"] = random; map["CheckBox_autofadeinenabled"] = fadeIn; map["CheckBox_autofadeoutenabled"] = fadeOut;
@@ -28,6 +28,12 @@ public partial class MainWindow
         var imagePreview = new Image { Stretch = Stretch.Uniform, Margin = new Thickness(4) }; var previewMessage = new TextBlock { Text = "Use Color", HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         var imageStack = new Grid(); imageStack.Children.Add(imagePreview); imageStack.Children.Add(previewMessage);
         var preview = new Border { Name = "BackgroundPreview", Width = 239, Height = 118, Margin = new Thickness(796, 390, 0, 0), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, BorderBrush = Brushes.Gray, BorderThickness = new Thickness(1), Child = imageStack };
+        void RenderBingoPreview()
+        {
+            preview.Background = Ui.Brush(Settings.Background);
+            imagePreview.Source = File.Exists(Settings.BackgroundImage) ? Ui.Bitmap(Settings.BackgroundImage) : null;
+            previewMessage.Foreground = Ui.Brush(Settings.Foreground); previewMessage.Visibility = imagePreview.Source == null ? Visibility.Visible : Visibility.Collapsed;
+        }
         map["screen_back"] = ColorButton(Settings.Background, v => { Settings.Background = v; RenderBingoPreview(); });
         map["screen_text_forecolor"] = ColorButton(Settings.Foreground, v => { Settings.Foreground = v; RenderBingoPreview(); });
         map["djbingo_text_shadow_color"] = ColorButton(Settings.GameShadowColor, v => { Settings.GameShadowColor = v; RenderBingoPreview(); });
@@ -38,12 +44,12 @@ public partial class MainWindow
         var soundFiles = Directory.Exists(Path.Combine(AppContext.BaseDirectory, "program_sounds")) ? Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "program_sounds"), "*.wav").Select(Path.GetFileNameWithoutExtension).ToArray()! : Array.Empty<string>();
         var sounds = new[] { "None", "Ta-Da!", "Computer No", "Ball Game", "Harp", "Harpsichord", "Winner" }.Concat(soundFiles).Distinct().ToArray();
         var winner = Ui.Combo(sounds, Settings.WinnerSound, 180); var loser = Ui.Combo(sounds, Settings.LoserSound, 180); winner.SelectionChanged += (_, _) => Guard(() => { Settings.WinnerSound = Ui.Text(winner); Save(); }); loser.SelectionChanged += (_, _) => Guard(() => { Settings.LoserSound = Ui.Text(loser); Save(); }); map["winning_sound"] = winner; map["losing_sound"] = loser;
-        map["play_winning"] = Ui.Button(">", () => PlayAsync(winner.SelectedItem?.ToString(), false)); map["play_losing"] = Ui.Button(">", () => PlayAsync(loser.SelectedItem?.ToString(), false));
-        var invalid = Ui.Combo(["No Limit", "1 Call", "2 Calls"], Settings.InvalidCalls, 180); invalid.SelectionChanged += (_, _) => Guard(() => { Settings.InvalidCalls = Ui.Number(invalid, 0, 2); Save(); }); map["allowed_invalid_calls_bingo"] = invalid;
+        map["play_winning"] = Ui.Button(">", () => Sound(Ui.Text(winner))); map["play_losing"] = Ui.Button(">", () => Sound(Ui.Text(loser)));
+        var invalid = Ui.Combo(["No Limit", "1 Call", "2 Calls"], Settings.InvalidCalls, 180); invalid.SelectionChanged += (_, _) => Guard(() => { Settings.InvalidCalls = Ui.Text(invalid); Save(); }); map["allowed_invalid_calls_bingo"] = invalid;
         map["cards_button"] = Ui.Button("Cards", () => Guard(() => { var d = new WinForms.FolderBrowserDialog { Description = "Select Card Folder", ShowNewFolderButton = true, SelectedPath = Settings.BingoCardsFolder }; if (d.ShowDialog() == WinForms.DialogResult.OK) { Settings.BingoCardsFolder = d.SelectedPath; Save(); } }));
         var trackList = new Button { Content = "List" }; var scanProgress = new ProgressBar();
-        map["List"] = trackList; map["ProgressBar1"] = scanProgress; trackList.Click += (_, _) => Guard(() => { var dir = AppContext.BaseDirectory; Directory.CreateDirectory(dir); using var w = File.CreateText(Path.Combine(dir, "Songlist.tab")); foreach (var track in Tracks) w.WriteLine($"{track.Path}\t{track.Artist}\t{track.Title}"); SetStatus($"Wrote {Path.Combine(dir, "Songlist.tab")}."); });
-        map["ResetEffects"] = Ui.Button("Reset", () => Guard(() => { var defaults = LoadDefaults().Settings; var applied = AppSettingsStore.Restore(Settings, defaults, "GameArtistColor", "GameColors", "MusicFadeInSeconds", "MusicFadeOutSeconds", "ClipSeconds", "FadeInSeconds", "FadeOutSeconds"); Settings = applied.Settings; Game = applied.Game; RefreshColors(); }));
+        map["List"] = trackList; map["ProgressBar1"] = scanProgress; trackList.Click += (_, _) => Guard(() => { var list = Path.Combine(Store.Folder, "Songlist.txt"); File.WriteAllText(list, MediaCatalog.TrackReport(Settings.BingoFolder, MediaCatalog.InspectCards(Settings.BingoFolder, Settings.Subfolders, (i, n) => { scanProgress.Maximum = n; scanProgress.Value = i; }))); status.Text = $"Wrote {list}."; });
+        map["ResetEffects"] = Ui.Button("Reset", () => Guard(() => { var defaults = new Settings(); Settings.GameArtistColor = defaults.GameArtistColor; Settings.Foreground = defaults.Foreground; Settings.Background = defaults.Background; Settings.GameShadowColor = defaults.GameShadowColor; Settings.MusicFadeInSeconds = defaults.MusicFadeInSeconds; Settings.MusicFadeOutSeconds = defaults.MusicFadeOutSeconds; Settings.ClipSeconds = defaults.ClipSeconds; Settings.FadeInSeconds = defaults.FadeInSeconds; Settings.FadeOutSeconds = defaults.FadeOutSeconds; Save(); answer.Foreground = Ui.Brush(Settings.Foreground); RefreshSong(); dialog.Close(); Dispatcher.BeginInvoke(new Action(BingoOptions)); }));
         map["CloseOptions"] = Ui.Button("Close", () => dialog.Close());
         layout = new LegacyLayout(map, "legacy-bingooptions-layout.json");
         dialog.Content = layout.Build("bingooptions");
@@ -81,8 +87,8 @@ public partial class MainWindow
         map["CheckBox_nofadein_on_start"] = Option("", Settings.MusicFadeStart, v => Settings.MusicFadeStart = v);
         map["CheckBox_autofadeinenabled"] = Option("", Settings.MusicFadePause, v => Settings.MusicFadePause = v);
         map["CheckBox_autofadeoutenabled"] = Option("", Settings.MusicFadeOut, v => Settings.MusicFadeOut = v);
-        Slider("TrackBar_fadein", "Label_fadeinseconds", Settings.MusicFadeInSeconds, v => Settings.MusicFadeInSeconds = v);
-        Slider("TrackBar_fadeout", "Label_fadeoutseconds", Settings.MusicFadeOutSeconds, v => Settings.MusicFadeOutSeconds = v);
+        LegacySlider(map, "TrackBar_fadein", Settings.MusicFadeInSeconds, 1, 5, "Label_fadeinseconds", " seconds", v => Settings.MusicFadeInSeconds = v);
+        LegacySlider(map, "TrackBar_fadeout", Settings.MusicFadeOutSeconds, 1, 5, "Label_fadeoutseconds", " seconds", v => Settings.MusicFadeOutSeconds = v);
         layout = new LegacyLayout(map, "legacy-options_fade-layout.json");
         dialog.Content = layout.Build("options_fade");
         return dialog;
@@ -127,6 +133,15 @@ public partial class MainWindow
                 Save();
             },
             () => Application.Current.Windows.OfType<Window>().FirstOrDefault(static w => w.IsActive) ?? this);
+    }
+
+    private Slider LegacySlider(Dictionary<string, FrameworkElement> map, string track, double value, double minimum, double maximum, string label, string suffix, Action<double> changed)
+    {
+        var slider = new Slider { Minimum = minimum, Maximum = maximum, Value = value, TickFrequency = 1, IsSnapToTickEnabled = true };
+        var text = Ui.Label(value + suffix);
+        slider.ValueChanged += (_, _) => { text.Text = slider.Value + suffix; changed(slider.Value); Save(); };
+        map[track] = slider; map[label] = text;
+        return slider;
     }
 
     private CheckBox Option(string text, bool value, Action<bool> changed)

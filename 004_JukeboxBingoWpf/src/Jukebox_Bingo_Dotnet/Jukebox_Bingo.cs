@@ -189,7 +189,7 @@ public partial class MainWindow : Window
         delay.ToolTip = "Seconds per image; 0 advances manually. Videos play to the end.";
         loop.Checked += (_, _) => { Settings.LoopSlides = true; Save(); };
         loop.Unchecked += (_, _) => { Settings.LoopSlides = false; Save(); };
-        var buttons = Ui.Row(Ui.Button("Folder", () => { if (Ui.Folder(Settings.SlideFolder) is {} folder) { Settings.SlideFolder = folder; LoadSlideLibrary(); } }), Ui.Button("Previous", () => ShowSlide(Math.Max(0, Game.SlideIndex - 2))), Ui.Button("Start", () => ShowSlide(0)), Ui.Button("Next", () => ShowSlide(Game.SlideIndex)), Ui.Button("Pause", ToggleSlideshowPause), Ui.Button("Stop", CloseSlideAudience), loop, shuffle, Ui.Label("Seconds"), delay);
+        var buttons = Ui.Row(Ui.Button("Folder", () => { if (Ui.Folder(Settings.SlideFolder) is {} folder) { Settings.SlideFolder = folder; LoadSlideLibrary(); } }), Ui.Button("Previous", () => MoveSlideshow(-1)), Ui.Button("Start", () => Guard(StartSlideshow)), Ui.Button("Next", () => MoveSlideshow(1)), Ui.Button("Pause", ToggleSlideshowPause), Ui.Button("Stop", HideAudience), loop, shuffle, Ui.Label("Seconds"), delay);
         var lists = Ui.Row(Ui.Button("Add All", () => { Settings.Slides.AddRange(slideFolder.Items.Cast<string>()); RefreshSlideSelection(); }), Ui.Button("Add Selected", () => { Settings.Slides.AddRange(slideFolder.SelectedItems.Cast<string>()); RefreshSlideSelection(); }), Ui.Button("Remove Selected", () => { foreach (var item in slideSelected.SelectedItems.Cast<string>().ToArray()) Settings.Slides.Remove(item); RefreshSlideSelection(); }), Ui.Button("Remove All", () => { Settings.Slides.Clear(); RefreshSlideSelection(); }));
         var folders = new Grid { Height = 200, ColumnDefinitions = { new(), new() } };
         folders.Children.Add(slideFolder);
@@ -201,6 +201,7 @@ public partial class MainWindow : Window
         start.MouseRightButtonUp += (_, _) => { clockTarget = DateTime.Now.AddSeconds(-1); ClockTick(); clockTimer.Stop(); };
         Tab("SlideShow", Ui.Stack(buttons, lists, folders, slidePreview, Ui.Row(Ui.Label("Countdown finish time"), finish, game, end, start, Ui.Button("Stop Clock", () => { clockTimer.Stop(); if (audience?.IsVisible == true && audienceMode == "slides") audience.Countdown(null, Settings); }))));
     }
+    void RefreshSlideSelection() { slideSelected.Items.Refresh(); SyncSlideshowSelection(); Save(); }
     void ClockTick()
     {
         var remaining = clockTarget - DateTime.Now;

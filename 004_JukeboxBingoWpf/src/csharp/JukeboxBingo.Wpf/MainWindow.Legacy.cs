@@ -18,14 +18,14 @@ public partial class MainWindow
         for(int i=0;i<tabs.Items.Count;i++)
         {
             var item=(TabItem)tabs.Items[i];string title=item.Header.ToString()!;var previous=Flatten((FrameworkElement)item.Content);
-            var map=new Dictionary<string,FrameworkElement>();
+            var map=new Dictionary<string,FrameworkElement>();foreach(var button in previous.OfType<Button>())if(button.Content is string caption)legacyControls[caption]=button;
             var inputs=previous.OfType<TextBox>().ToArray();var combos=previous.OfType<ComboBox>().ToArray();var checks=previous.OfType<CheckBox>().ToArray();
             switch(title)
             {
-                case "Main":foreach(var n in new[]{"ExitButton","Exit"})map[n]=legacyControls[n];
+                case "Main":foreach(var n in new[]{"ExitButton","Exit"}.Chunk(2))map[n[0]]=legacyControls[n[1]];
                     map["version_label"]=Ui.Label("",14);break;
                 case "Text":
-                    foreach(var n in new[]{"gww_text_folder","Open","gww_text_play","Show","gww_text_stop","Stop","gww_text_save","Save Edits"})map[n]=legacyControls[n];
+                    foreach(var n in new[]{"gww_text_folder","Open","gww_text_play","Show","gww_text_stop","Stop","gww_text_save","Save Edits"}.Chunk(2))map[n[0]]=legacyControls[n[1]];
                     map["gww_text"]=text;map["gww_text_fontnamecombo"]=combos[0];map["gww_text_fontsize_ComboBox"]=combos[1];
                     map["gww_text_preview_align_combo"]=combos[2];map["gww_text_shadow_onoff"]=checks[0];
                     map["gww_text_fore_color"]=ColorButton(inputs[1].Text,v=>Settings.TextForeground=v);
@@ -39,7 +39,7 @@ public partial class MainWindow
                     textPreview.Configure(Settings.Text,Settings);
                     map["gww_text_preview2"]=new Viewbox{Child=textPreview,Stretch=Stretch.Uniform};break;
                 case "Bingo":
-                    foreach(var n in new[]{"rbingo_newgame","New Game","RBingoCall","Call","RBingoClaim","Claim","ShowRBingo","Show","rbingo_close_shown","Close Display","rbingo_quit","Quit"})map[n]=legacyControls[n];
+                    foreach(var n in new[]{"rbingo_newgame","New Game","RBingoCall","Call","RBingoClaim","Claim","ShowRBingo","Show","rbingo_close_shown","Close Display","rbingo_quit","Quit"}.Chunk(2))map[n[0]]=legacyControls[n[1]];
                     map["DoubleBufferedTableLayoutPanel_flashboard"]=hostBoard;map["RBingoLastcalled"]=numberLast;map["RBingoCount"]=numberedCount!;
                     map["rbingo_called_numbers"]=numberedHistory!;map["TableLayoutBingoPattern"]=numberPattern!;map["RBingoAuto_checkBox"]=autoCall;
                     map["RBingo_NumericUpDown"]=callDelay;var np=Ui.Combo(NumberPatterns.Values.Keys,Settings.NumberPattern,180);np.SelectionChanged+=(_,_)=>{Settings.NumberPattern=np.SelectedItem!.ToString()!;DrawNumbers();};map["RBingo_patterns"]=np;
@@ -51,7 +51,7 @@ public partial class MainWindow
                     foreach(var key in numberKeys)map[key]=ColorButton(Settings.NumberColors.GetValueOrDefault(key,key.EndsWith("fore")?"Black":"White"),v=>{Settings.NumberColors[key]=v;DrawNumbers();});
                     MapMusic(map,"rbingo");break;
                 case "Music":
-                    foreach(var n in new[]{"PlayerFolder","Folder","PlayerPrevious","Previous","PlayerPlay","Play","PlayerNext","Next","PlayerPause","Pause","PlayerStop","Stop","fade_options","Fade Options","player_save_playlist","Save Playlist","player_open_playlist","Open Playlist"})map[n]=legacyControls[n];
+                    foreach(var n in new[]{"PlayerFolder","Folder","PlayerPrevious","Previous","PlayerPlay","Play","PlayerNext","Next","PlayerPause","Pause","PlayerStop","Stop","fade_options","Fade Options","player_save_playlist","Save Playlist","player_open_playlist","Open Playlist"}.Chunk(2))map[n[0]]=legacyControls[n[1]];
                     map["PlayerFolderListBox"]=folderTracks;map["PlayerPlaylistListBox"]=playlist;map["search_music"]=musicSearch;map["play_position_label1"]=musicNow;
                     Wire(folderTracks,"Add All","Add Selected");Wire(playlist,"Remove All","Remove Selected");
                     map["player_playlist_random"]=Ui.Button("Shuffle Tracks",()=>{System.Random.Shared.Shuffle(CollectionsMarshal.AsSpan(Settings.Playlist));RefreshPlaylist();});
@@ -65,7 +65,7 @@ public partial class MainWindow
                     map["music_search_next"]=Ui.Button(">",()=>{var tracks=folderTracks.Items.Cast<Track>().ToList();if(tracks.Count>0)folderTracks.SelectedIndex=(folderTracks.SelectedIndex+1)%tracks.Count;});
                     musicSearchField.FontSize=12;map["music_search_panel"]=musicSearchField;map["music_playlist_number_tracks"]=playlistCount;map["music_search_count"]=musicSearchCount;break;
                 case "Jukebox Bingo":
-                    foreach(var n in new[]{"Quit_Bingo","Quit","BingoOptions_button","Options","veri_bingo","Verify"})map[n]=legacyControls[n];
+                    foreach(var n in new[]{"Quit_Bingo","Quit","BingoOptions_button","Options","veri_bingo","Verify"}.Chunk(2))map[n[0]]=legacyControls[n[1]];
                     map["Start_Next_Bingo"]=start;map["display_onoff_Bingo"]=display;map["grid_cells"]=size;map["ComboBox5"]=pattern;
                     map["show_grid_bingo"]=showPattern;map["ProgressBar_Bingo"]=progress;map["Label1"]=gameLog;map["Label_Bingo_Answer"]=answer;
                     auto.Content="Auto-Play";map["RadioButton_AutoPlay_Bingo"]=auto;
@@ -75,7 +75,7 @@ public partial class MainWindow
                     map["TrackBar_Bingo"]=previous.OfType<Slider>().Single();
                     map["Invert_Bingo"]=Ui.Button("Invert Screen",InvertLegacyBingo);break;
                 case "SlideShow":
-                    foreach(var n in new[]{"sideshow_selectfolder","Folder","slideshow_previous","Previous","slideshow_start","Start","slideshow_next","Next","slideshow_pause","Pause","slideshow_stop","Stop","slide_clock_start","Start Clock"})map[n]=legacyControls[n];
+                    foreach(var n in new[]{"sideshow_selectfolder","Folder","slideshow_previous","Previous","slideshow_start","Start","slideshow_next","Next","slideshow_pause","Pause","slideshow_stop","Stop","slide_clock_start","Start Clock"}.Chunk(2))map[n[0]]=legacyControls[n[1]];
                     map["SlideShowFolderListBox"]=slideFolder;map["SlideShowSelectedListBox"]=slideSelected;Wire(slideFolder,"Add All","Add Selected");Wire(slideSelected,"Remove All","Remove Selected");
                     map["slideshow_preview_image"]=slidePreview;map["slideshow_inputtime"]=inputs[0];map["loop_slides"]=checks[0];map["slide_clock_DateTimePicker"]=inputs[1];map["slide_clock_game"]=inputs[2];map["slide_clock_endtext"]=inputs[3];
                     map["slideshow_random"]=Ui.Button("Shuffle Slide Order",()=>{System.Random.Shared.Shuffle(CollectionsMarshal.AsSpan(Settings.Slides));slideSelected.Items.Refresh();SyncSlideshowSelection();Save();});
@@ -85,14 +85,14 @@ public partial class MainWindow
                     map["slide_background_color"]=ColorButton(Settings.SlideBackground,ChangeSlideBackground);map["slide_clock_text"]=Ui.Label("",14);break;
                 case "TieBreaker":
                     var originalStart=legacyControls["Start"];var originalStop=legacyControls["Stop"];
-                    var tieStart=Ui.Button("Start",StartTieBreaker);map["tb_start"]=tieStart;map["tb_closedisplay"]=Ui.Button("Close Display",()=>{HideAudience();tieFlashTimer.Stop();tieValue.Text=tieResult;});
+                    var tieStart=Ui.Button("Start",()=>{if(tieTimer.IsEnabled)originalStop.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));else{originalStart.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));((Button)legacyControls["tb_start"]).Content="Stop";}});map["tb_start"]=tieStart;map["tb_closedisplay"]=Ui.Button("Close Display",()=>{HideAudience();tieFlashTimer.Stop();tieValue.Text=tieResult;});
                     map["GLabel1"]=tieValue;map["tb_flash"]=checks[1];map["tb_loop_combo"]=combos[1];map["tb_instant_stop_combo"]=combos[2];map["tb_slow_stop_combo"]=combos[3];
-                    map["tb_stop_slowly"]=Radio("Stop Slowly","tie-stop",checks[0].IsChecked==true,SetTieSpeed);map["tb_stop_instantly"]=Radio("Stop Instantly","tie-stop",checks[0].IsChecked!=true,SetTieSpeed);
+                    map["tb_stop_slowly"]=Radio("Stop Slowly","tie-stop",checks[0].IsChecked==true,()=>{checks[0].IsChecked=true;Settings.TieSlowStop=true;});map["tb_stop_instantly"]=Radio("Stop Instantly","tie-stop",checks[0].IsChecked!=true,()=>{checks[0].IsChecked=false;Settings.TieSlowStop=false;});
                     foreach(var by in new[]{"light","dark"}){string style=by=="light"?"Light":"Dark";map["tb_style_"+by]=Radio(style,"tie-style",Settings.TieStyle==style,()=>Settings.TieStyle=style);}
-                    map["tb_run_fore_color"]=ColorButton(inputs[0].Text,v=>Settings.TieRunningForeground=v);map["tb_end_fore_color"]=ColorButton(inputs[1].Text,v=>Settings.TieFinalForeground=v);
-                    foreach(var n in new[]{"tb_music_play","Music Play","tb_music_next","Music Next","tb_music_pause","Music Pause","tb_music_stop","Music Stop"})map[n]=legacyControls[n];break;
+                    map["tb_run_fore_color"]=ColorButton(inputs[0].Text,v=>{Settings.TieRunColor=v;inputs[0].Text=v;});map["tb_end_fore_color"]=ColorButton(inputs[1].Text,v=>{Settings.TieEndColor=v;inputs[1].Text=v;});
+                    foreach(var n in new[]{"tb_music_play","Music Play","tb_music_next","Music Next","tb_music_pause","Music Pause","tb_music_stop","Music Stop"}.Chunk(2))map[n[0]]=legacyControls[n[1]];break;
                 case "Music Validate":
-                    foreach(var n in new[]{"Folder_Button","Browse","Validate_Button","Validate","Play_Button","Play Selected"})map[n]=legacyControls[n];
+                    foreach(var n in new[]{"Folder_Button","Browse","Validate_Button","Validate","Play_Button","Play Selected"}.Chunk(2))map[n[0]]=legacyControls[n[1]];
                     map["mp3_validate_path"]=inputs[0];map["mp3_validate_subfolders"]=checks[0];map["DataGridView1"]=previous.OfType<ListBox>().Single();map["EditTag_Button"]=Ui.Button("Edit Tag",EditSelectedTag);break;
                 case "Create Slide Content":
                     BuildLegacySlideCreation(map);break;
@@ -108,6 +108,29 @@ public partial class MainWindow
         }
         auto.Foreground=showPattern.Foreground=Brushes.White;gameLog.Background=Brushes.Black;gameLog.Foreground=Brushes.White;
         answer.Background=Brushes.Black;answer.Foreground=Ui.Brush(Settings.Foreground);DrawNumbers();
+    }
+    private void Wire(ListBox list,params string[] captions)
+    {
+        var menu=new ContextMenu();
+        foreach(var caption in captions){var source=legacyControls[caption];var item=new MenuItem{Header=caption};item.Click+=(_,_)=>source.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));menu.Items.Add(item);}
+        list.ContextMenu=menu;
+    }
+    private void SetSlidePreview(int index)
+    {
+        if(index<0||activeSlidePath!=null||slideOpening!=null||slideFolder.Items[index] is not string path||IsMp4(path))return;
+        Guard(()=>slidePreview.Source=Ui.Bitmap(path));
+    }
+    private void EditSelectedTag()
+    {
+        var results=(ListBox)LegacyPages["Music Validate"].Elements["DataGridView1"];
+        if(results.SelectedItem is not Track selected||results.ItemsSource is not List<Track> tracks)return;
+        if(IsProtected(selected.Path))throw new InvalidOperationException("Copy media out of the supplied legacy folder before editing its tags.");
+        var artist=Ui.Input(selected.Artist,260);var title=Ui.Input(selected.Title,260);bool save=false;
+        var dialog=Ui.Dialog("Edit Tag",new Grid(),420,260);if(IsVisible)dialog.Owner=this;
+        ((ScrollViewer)dialog.Content).Content=Ui.Stack(Ui.Label("Artist"),artist,Ui.Label("Title"),title,Ui.Row(Ui.Button("Save",()=>{save=true;dialog.Close();}),Ui.Button("Cancel",dialog.Close)));
+        dialog.ShowDialog();if(!save)return;
+        MediaCatalog.SaveTags(selected.Path,artist.Text,title.Text);tracks[tracks.IndexOf(selected)]=MediaCatalog.Read(selected.Path,true);
+        results.ItemsSource=null;results.ItemsSource=tracks;status.Text="Tag Updated";
     }
     private void MapMusic(Dictionary<string,FrameworkElement> map,string prefix)
     {

@@ -205,20 +205,10 @@ public partial class MainWindow : Window
 		var previous = (tabs.SelectedItem as TabItem)?.Header?.ToString() ?? "Main";
 		tabs.SelectionChanged += (_, args) =>
 		{
+			if (args.Source != tabs) return;
 			var selected = args.AddedItems.OfType<TabItem>().FirstOrDefault()?.Header?.ToString() ?? previous;
-			if (audienceMode is "playback" or "long-playback" or "progressive-playback" or "progressive-plan-playback" or "slideshow" or "photo") StopGameAudio();
 			if (selected != "Bingo") { numberTimer.Stop(); autoCall.IsChecked = false; }
-			if (selected is "Bingo" or "Audio Playback")
-			{
-				if (selected == "Bingo" && gameLoaded) ShowNumberBoardAudience();
-				SetFullscreenMode(selected == "Bingo");
-				if (!ToggleFullscreen.IsChecked) ToggleFullscreen.IsChecked = true;
-			}
-			else if (previous is "Bingo" or "Audio Playback")
-			{
-				SetFullscreenMode(false); HideAudience();
-				if (ToggleFullscreen.IsChecked) ToggleFullscreen.IsChecked = false;
-			}
+			pageStatus[previous] = status.Text; status.Text = pageStatus.GetValueOrDefault(selected, "Ready");
 			previous = selected;
 		};
 	}
@@ -227,8 +217,8 @@ public partial class MainWindow : Window
 	private void RefreshRoundTimer() { var elapsedTime = DateTimeOffset.UtcNow - Game.RoundStartedUtc.Value; if (elapsedTime < TimeSpan.Zero) elapsedTime = TimeSpan.Zero; elapsedGameTime.Text = $"{(long)elapsedTime.TotalHours:00}:{elapsedTime.Minutes:00}:{elapsedTime.Seconds:00}"; }
 	private void RestorePlaybackTimeControls(Grid setup, LegacyLayout layout)
 	{
-		var more = Ui.Button("+ 5 sec", () => PlaybackTime(5));
-		var less = Ui.Button("− 5 sec", () => PlaybackTime(-5));
+		var more = Ui.Button("+ 5 sec", () => gameAudio.AdjustClipSeconds(5));
+		var less = Ui.Button("− 5 sec", () => gameAudio.AdjustClipSeconds(-5));
 		more.ToolTip = "Increase Play Time by 5 seconds"; less.ToolTip = "Reduce Play Time by 5 seconds";
 		foreach (var button in new[] { more, less }) { button.IsEnabled = false; button.MinWidth = button.MinHeight = 0; button.Padding = new Thickness(4, 0, 4, 0); button.Margin = new Thickness(4, 0, 4, 0); button.FontSize = 16; button.FontWeight = FontWeights.Bold; }
 		var controls = new UniformGrid { Rows = 1, Columns = 2, Margin = new Thickness(2, 0, 2, 2) };
@@ -248,10 +238,8 @@ public partial class MainWindow : Window
 		setup.Children.Remove(progress); Grid.SetRow(progress, 1); Grid.SetColumnSpan(progress, 2); roundTimerPanel.Children.Add(progress);
 		setup.RowDefinitions[5].Height = new GridLength(66); Grid.SetRow(roundTimerPanel, 5); Grid.SetColumnSpan(roundTimerPanel, 2); setup.Children.Add(roundTimerPanel);
 		layout.Elements["jb_bingo_increase_play_time"] = more; layout.Elements["jb_bingo_reduce_play_time"] = less; layout.Elements["PlaybackTimeControls"] = controls; layout.Elements[elapsedGameTime.Name] = elapsedGameTime;
-		gameAudio.Progress += (position, _) => { if (audienceMode is "playback" or "long-playback" or "progressive-playback" or "progressive-plan-playback" or "photo-playback") audience.NumbersProgress(position); };
-		gameAudio.VideoChanged += source => Audience().GameSource(source);
-		gameAudio.Ended += () => SongEnded();
-		gameAudio.Failed += error => { StopGameAudio(); status.Text = "Playback error: " + error; };
+		gameAudio.Progress += (_, _) => more.IsEnabled = less.IsEnabled = gameAudio.CanAdjustClip;
+		gameAudio.VideoChanged += _ => more.IsEnabled = less.IsEnabled = gameAudio.CanAdjustClip;
 	}
 	private FrameworkElement CreateProgressiveControls() => playType;
 	private FrameworkElement CreateProgressivePlanControls()

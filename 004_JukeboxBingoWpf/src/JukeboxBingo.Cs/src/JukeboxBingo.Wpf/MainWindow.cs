@@ -34,7 +34,7 @@ public partial class MainWindow : Window
     }
     public void WriteLayoutAudit(string path) => File.WriteAllText(path,
         System.Text.Json.JsonSerializer.Serialize(LegacyPages.ToDictionary(p=>p.Key,p=>p.Value.Connections),
-            new() { WriteIndented=true }));
+            new System.Text.Json.JsonSerializerOptions { WriteIndented=true, IncludeFields=true }));
 
     private void BuildLegacySlideCreation(Dictionary<string, FrameworkElement> map)
     {
@@ -65,6 +65,12 @@ public partial class MainWindow : Window
         map["slide_save"]=Ui.Button("Create Graphic", SaveTextGraphic);
         editor.TextChanged+=(_,_)=>update(); align.SelectionChanged+=(_,_)=>update(); casing.SelectionChanged+=(_,_)=>update(); background.SelectionChanged+=(_,_)=>update();
         shadow.Click+=(_,_)=>{ glow.IsChecked=false; update(); }; glow.Click+=(_,_)=>{ shadow.IsChecked=false;update();}; update();
+        void SaveTextGraphic()
+        {
+            if(Ui.Save("PNG image|*.png","text-slide.png") is not { } output) return;
+            var copy=new TextBlock{ Text=preview.Text, TextWrapping=TextWrapping.Wrap, FontSize=preview.FontSize*3, Margin=new(60), TextAlignment=preview.TextAlignment, HorizontalAlignment=preview.HorizontalAlignment, VerticalAlignment=preview.VerticalAlignment, Foreground=Ui.Brush(fg), Effect=preview.Effect?.Clone() };
+            Rendering.Save(new Border{ Background=background.SelectedIndex==0?Brushes.Black:background.SelectedIndex==1?Brushes.White:Brushes.Transparent, Child=copy },output,1920,1080); status.Text=$"Slide created: {output}";
+        }
 
         var images = Directory.Exists(Path.Combine(AppContext.BaseDirectory, "message_images")) ? Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "message_images")).Where(p => new[]{ ".jpg", ".png", ".gif" }.Contains(Path.GetExtension(p).ToLowerInvariant())).ToList() : new List<string>();
         var choices = Ui.Combo(images.Select(Path.GetFileNameWithoutExtension), images.Count > 0 ? Path.GetFileNameWithoutExtension(images[0]) : "");
@@ -81,7 +87,16 @@ public partial class MainWindow : Window
         map["message_back_color"]=ColorButton(back,c=>back=c);
         map["message_text_fore_color"]=ColorButton(textColor,c=>textColor=c);
         map["message_save"]=Ui.Button("Create", CreateMessageImage);
+        void CreateMessageImage()
+        {
+            if(Ui.Save("PNG image|*.png","message-image.png") is not { } output) return;
+            var copy=new Grid{ Background=Ui.Brush(back) }; copy.Children.Add(new Image{ Source=imageLayer.Source, Stretch=Stretch.Fill });
+            copy.Children.Add(new TextBlock{ Text=message.Text, TextWrapping=TextWrapping.Wrap, FontSize=messageText.FontSize*3, HorizontalAlignment=messageText.HorizontalAlignment, VerticalAlignment=messageText.VerticalAlignment, TextAlignment=messageText.TextAlignment, Foreground=Ui.Brush(textColor) });
+            Rendering.Save(copy,output,1920,1080); status.Text=$"Slide created: {output}";
+        }
     }
+    void CreateTextSlide(){ var page=LegacyPages["Create Slide Content"].Elements; page["TableLayoutPanel_slide_image"].Visibility=Visibility.Visible; page["TableLayoutPanel_message_image"].Visibility=Visibility.Collapsed; }
+    void CreateImageSlide(){ var page=LegacyPages["Create Slide Content"].Elements; page["TableLayoutPanel_slide_image"].Visibility=Visibility.Collapsed; page["TableLayoutPanel_message_image"].Visibility=Visibility.Visible; }
 
     public MainWindow(string? dataFolder = null)
     {
@@ -174,21 +189,21 @@ public partial class MainWindow : Window
     void BuildBingo()
     {
         start.Click+=(_,_)=>{
-            var playableGame=((Game.Status==GameStatus.Started||Game.Status==GameStatus.Closed)&&Game.PlayPosition<Game.Tracks.Count);
-            if(!(IsHost||IsGameService)||gameAudio.Busy||playableGame||Game.Status==GameStatus.Closed)PlayNext();
-            else LocalActionAllowed(StartCommand,GameOperation.Stop,async()=>await PostAsync("command/start",new GameCommand(this.Game.ControlVersion,null)).ConfigureAwait(true));
+            if(!gameLoaded) _=GetTracks();
+            else if(gameAudio.Busy){ gameAudio.TogglePause(); start.Content=gameAudio.Paused?"Play":"Pause"; }
+            else Guard(NextSong);
         };
-        start.MouseRightButtonUp+=(_,_)=>Guard(ResetCards);
-        display.Click+=(_,_)=>Guard(()=>audience?.SwitchToLetter(display,"Letter"));
-        playType.SelectionChanged+=(_,_)=>{Settings.PlayType=playType.SelectedIndex;Save();};
-        size.SelectionChanged+=(_,_)=>{Settings.GridSize=size.SelectedIndex;Save();};
-        pattern.SelectionChanged+=(_,_)=>{Settings.Pattern=pattern.SelectedIndex;Save();};
-        showPattern.Checked+=(_,_)=>Settings.ShowPattern=true;
-        showPattern.Unchecked+=(_,_)=>Settings.ShowPattern=false;
+        start.MouseRightButtonUp+=(_,_)=>Guard(RecoverGame);
+        display.Click+=(_,_)=>Guard(ToggleAudience);
+        playType.SelectionChanged+=(_,_)=>{if(!updating)UpdateProgressivePlanControls();};
+        size.SelectionChanged+=(_,_)=>{if(updating)return;if(size.SelectedIndex>0)Game.GridSize=size.SelectedIndex+2;DrawHostPattern();RefreshSong();UpdateWinningCards();Save();};
+        pattern.SelectionChanged+=(_,_)=>{if(updating)return;Game.Pattern=pattern.SelectedItem as string??"Select Pattern";DrawHostPattern();RefreshSong();UpdateWinningCards();Save();};
+        showPattern.Checked+=(_,_)=>RefreshSong();
+        showPattern.Unchecked+=(_,_)=>RefreshSong();
         var volume=new Slider{Minimum=0,Maximum=100,Value=Settings.Volume*100,Width=200,Margin=new(8)};
         volume.ValueChanged+=(_,e)=>{ Settings.Volume=e.NewValue/100;gameAudio.Volume=Settings.Volume; Save(); };
         progress.MouseLeftButtonDown += (_,e) => Guard(() =>
-            gameAudio.Seek(progress.ActualWidth<=0 ? 0 : e.GetPosition(progress).X / progress.ActualWidth * progress.Maximum, true));
+            gameAudio.Seek(progress.ActualWidth<=0 ? 0 : e.GetPosition(progress).X / progress.ActualWidth));
         var row=Ui.Row(start,Ui.Button("Quit",QuitGame),Ui.Button("Invert",InvertLegacyBingo),Ui.Button("Options",BingoOptions),Ui.Button("Verify",VerifyCard),display,Ui.Button("Recover",RecoverGame));
         var controls=Ui.Row(size,pattern,auto,showPattern,Ui.Label("Volume",14),volume);
         var center=new Grid();

@@ -42,7 +42,7 @@ using System.Reflection; using System.Windows; using System.Windows.Controls; us
  readonly TextBox musicSearch;
  readonly TextBlock playlistCount;
  readonly TextBlock musicSearchCount;
- List<Track> catalog;
+ List<JukeboxBingo.Core.Track> catalog;
  int musicIndex;
  readonly TextBox text;
  ListBox slideFolder;
@@ -100,7 +100,7 @@ using System.Reflection; using System.Windows; using System.Windows.Controls; us
  string tieResult;
  string clockGame;
  string clockEnd;
- void BuildCardWatch(DockPanel root){var row=new Grid();row.ColumnDefinitions.Add(new(){Width=GridLength.Auto});row.ColumnDefinitions.Add(new(){Width=new GridLength(1,GridUnitType.Star)});row.Children.Add(new TextBlock{Text="CARD WATCH",Foreground=Ui.Brush("#245988"),FontSize=15,FontWeight=FontWeights.Bold,Margin=new(0,0,16,0),VerticalAlignment=VerticalAlignment.Center});Grid.SetColumn(cardRibbon,1);row.Children.Add(cardRibbon);cardWatchBar.Child=row;DockPanel.SetDock(cardWatchBar,Dock.Top);root.Children.Add(cardWatchBar);tabs.SelectionChanged+=OnTabSelectionChanged;cardRibbonTimer.Tick+=(_,_)=>RotateCardRibbon();Closed+=(_,_)=>cardRibbonTimer.Stop();}
+ void BuildCardWatch(DockPanel root){var row=new Grid();row.ColumnDefinitions.Add(new(){Width=GridLength.Auto});row.ColumnDefinitions.Add(new(){Width=new GridLength(1,GridUnitType.Star)});row.Children.Add(new TextBlock{Text="CARD WATCH",Foreground=Ui.Brush("#245988"),FontSize=15,FontWeight=FontWeights.Bold,Margin=new(0,0,16,0),VerticalAlignment=VerticalAlignment.Center});Grid.SetColumn(cardRibbon,1);row.Children.Add(cardRibbon);cardWatchBar.Child=row;DockPanel.SetDock(cardWatchBar,Dock.Top);root.Children.Add(cardWatchBar);tabs.SelectionChanged+=TabsSelectionChanged;cardRibbonTimer.Tick+=(_,_)=>RotateCardRibbon();Closed+=(_,_)=>cardRibbonTimer.Stop();}
  void UpdateRibbonTimer(){if(cardWatchBar.Visibility==Visibility.Visible&&cardAlerts.Count>1)cardRibbonTimer.Start();else cardRibbonTimer.Stop();}
  public void RotateCardRibbon(){if(cardAlerts.Count<=1)return;var first=cardAlerts[0];cardAlerts.RemoveAt(0);cardAlerts.Add(first);cardRibbon.Text=string.Join("     |     ",cardAlerts.Take(RibbonVisibleAlerts).Select(a=>a.Caption));}
  public string CardWatchText=>cardRibbon.Text;
