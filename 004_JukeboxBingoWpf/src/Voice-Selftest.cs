@@ -32,7 +32,7 @@ public static class SelfTest
         }
 
         var tracks = Enumerable.Range(1, 40).Select(TestTrack).ToList();
-        Track TestTrack(int n) => new Track(Path.Combine(output, $"song{n}.mp3"),
+        JukeboxBingo.Core.Track TestTrack(int n) => new JukeboxBingo.Core.Track(Path.Combine(output, $"song{n}.mp3"),
             "Artist " + n, "Title " + n, 180);
         foreach (var n in new[] { 3, 4, 5 })
         {

@@ -43,7 +43,7 @@ internal static class SongNotesTests
         string longComment = string.Join(Environment.NewLine, Enumerable.Repeat("Private notes for the next song", 40));
         string longHostNotes = string.Join(Environment.NewLine,
             Enumerable.Range(1, 40).Select(i => $"Host trivia line {i}: this comment comes from the music file."));
-        Track[] tracks = [
+        JukeboxBingo.Core.Track[] tracks = [
             Tagged("First song", ".mp3", longHostNotes),
             Tagged("Second song", ".mp3", longComment),
             Tagged("Untagged song", ".mp3", null),
@@ -289,7 +289,7 @@ internal static class SongNotesTests
             element.TransformToAncestor((WpfFrameworkElement)window.Content)
                 .TransformBounds(new WpfRect(element.RenderSize));
 
-        Track Tagged(string title, string extension, string? comment)
+        JukeboxBingo.Core.Track Tagged(string title, string extension, string? comment)
         {
             string source = Path.Combine(fixtures, extension == ".mp3" ? "fixture-audio.mp3" : "fixture-video.mp4");
             string destination = Path.Combine(media, title + extension);
