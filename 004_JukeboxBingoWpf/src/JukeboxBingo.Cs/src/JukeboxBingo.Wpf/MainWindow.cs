@@ -219,3 +219,8 @@ public partial class MainWindow : Window
 
     void Guard(Action action){ try{action();}catch(Exception ex){ status.Text=ex.Message; MessageBox.Show(ex.Message,"Jukebox Bingo"); } }
 }
+
+internal static class LegacyTextExtensions
+{
+    internal static string LegacyCase(this string text, string casing) => casing == "Upper Case" ? text.ToUpper() : casing == "Lower Case" ? text.ToLower() : text;
+}
