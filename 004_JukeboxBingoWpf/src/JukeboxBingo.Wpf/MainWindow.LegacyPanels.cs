@@ -138,7 +138,7 @@ public partial class MainWindow
     private Slider LegacySlider(Dictionary<string, FrameworkElement> map, string track, double value, double minimum, double maximum, string label, string suffix, Action<double> changed)
     {
         var slider = new Slider { Minimum = minimum, Maximum = maximum, Value = value, TickFrequency = 1, IsSnapToTickEnabled = true };
-        var text = Ui.Label(value + suffix);
+        var text = Ui.Label(slider.Value + suffix);
         slider.ValueChanged += (_, _) => { text.Text = slider.Value + suffix; changed(slider.Value); Save(); };
         map[track] = slider; map[label] = text;
         return slider;
