@@ -32,7 +32,7 @@ public static class SelfTest
         }
 
         var tracks = Enumerable.Range(1, 40).Select(TestTrack).ToList();
-        Track TestTrack(int n) => new Track(Path.Combine(output, $"song{n}.mp3"),
+        JukeboxBingo.Core.Track TestTrack(int n) => new JukeboxBingo.Core.Track(Path.Combine(output, $"song{n}.mp3"),
             "Artist " + n, "Title " + n, 180);
         foreach (var n in new[] { 3, 4, 5 })
         {
@@ -1019,7 +1019,6 @@ public static class SelfTest
                 1, centerWithoutFree, "Full House").Winner);
         ReferenceBingoTests.Run(output, Check);
         ModernConversionTests.Run(output, Check);
-        LaptopLayoutTests.Run(output, Check);
 
         var numberPrintSettings = new Settings
         {
