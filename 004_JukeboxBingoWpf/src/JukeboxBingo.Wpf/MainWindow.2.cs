@@ -42,6 +42,7 @@ public partial class MainWindow : Window
             ordered.Items.Clear();
             foreach(var item in selection)ordered.Items.Add(item);
             foreach(var item in checks)item.Value.IsChecked=selection.Contains(item.Key);
+            save.IsEnabled=selection.Count>=2;
         }
         void Move(int step)
         {
