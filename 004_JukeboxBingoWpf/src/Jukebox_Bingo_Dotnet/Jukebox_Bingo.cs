@@ -176,7 +176,7 @@ public partial class MainWindow : Window
         shadow.Unchecked += (_, _) => { Settings.TextShadow = false; TextSettingsChanged(); };
         fg.TextChanged += (_, _) => { Settings.TextForeground = fg.Text; TextSettingsChanged(); };
         bg.TextChanged += (_, _) => { Settings.TextBackground = bg.Text; TextSettingsChanged(); };
-        Tab("Text", Ui.Stack(Ui.Row(Ui.Button("Open", () => { if (Ui.Open("Text files|*.txt") is {} file) { text.Text = File.ReadAllText(file); Settings.Text = text.Text; TextSettingsChanged(); } }), Ui.Button("Show", () => ShowAudience("text-editor")), Ui.Button("Stop", HideAudience), Ui.Button("Save Edits", () => { if (Ui.Save("Text files|*.txt") is {} file) File.WriteAllText(file, text.Text); })), text, Ui.Row(family, size, Ui.Label("Text"), fg, Ui.Label("Back"), bg), Ui.Row(align, shadow)));
+        Tab("Text", Ui.Stack(Ui.Row(Ui.Button("Open", () => { if (Ui.Open("Text files|*.txt") is {} file) { text.Text = File.ReadAllText(file); Settings.Text = text.Text; TextSettingsChanged(); } }), Ui.Button("Show", () => { ShowAudience("text-editor"); RefreshTextDisplay(); }), Ui.Button("Stop", HideAudience), Ui.Button("Save Edits", () => { if (Ui.Save("Text files|*.txt") is {} file) File.WriteAllText(file, text.Text); })), text, Ui.Row(family, size, Ui.Label("Text"), fg, Ui.Label("Back"), bg), Ui.Row(align, shadow)));
     }
     void BuildSlides()
     {
@@ -189,6 +189,7 @@ public partial class MainWindow : Window
         delay.ToolTip = "Seconds per image; 0 advances manually. Videos play to the end.";
         loop.Checked += (_, _) => { Settings.LoopSlides = true; Save(); };
         loop.Unchecked += (_, _) => { Settings.LoopSlides = false; Save(); };
+        delay.TextChanged += (_, _) => { if (double.TryParse(delay.Text, out double seconds) && seconds >= 0) { Settings.SlideSeconds = seconds; Save(); ScheduleSlideAdvance(); } };
         var buttons = Ui.Row(Ui.Button("Folder", () => { if (Ui.Folder(Settings.SlideFolder) is {} folder) { Settings.SlideFolder = folder; LoadSlideLibrary(); } }), Ui.Button("Previous", () => MoveSlideshow(-1)), Ui.Button("Start", () => Guard(StartSlideshow)), Ui.Button("Next", () => MoveSlideshow(1)), Ui.Button("Pause", ToggleSlideshowPause), Ui.Button("Stop", HideAudience), loop, shuffle, Ui.Label("Seconds"), delay);
         var lists = Ui.Row(Ui.Button("Add All", () => { Settings.Slides.AddRange(slideFolder.Items.Cast<string>()); RefreshSlideSelection(); }), Ui.Button("Add Selected", () => { Settings.Slides.AddRange(slideFolder.SelectedItems.Cast<string>()); RefreshSlideSelection(); }), Ui.Button("Remove Selected", () => { foreach (var item in slideSelected.SelectedItems.Cast<string>().ToArray()) Settings.Slides.Remove(item); RefreshSlideSelection(); }), Ui.Button("Remove All", () => { Settings.Slides.Clear(); RefreshSlideSelection(); }));
         var folders = new Grid { Height = 200, ColumnDefinitions = { new(), new() } };

@@ -32,7 +32,7 @@ public class PrintCardsWindow : System.Windows.Window
     {
         if (numbered)
         {
-            var nb = settings.NumberCards;
+            var nb = (this.settings = settings).NumberCards;
             settings = new Settings
             {
                 PrintCount = nb.Count, CardHeader = nb.Header, CardFooter = nb.Footer,
@@ -41,7 +41,7 @@ public class PrintCardsWindow : System.Windows.Window
                 GridThickness = nb.LineWidth, CardsPerPage = nb.PerPage
             };
         }
-        this.settings = settings; this.store = store; this.numbered = numbered; Title = numbered ? "Bingo Cards" : "Jukebox Bingo Cards"; Width = 800; Height = 543;
+        this.settings ??= settings; this.store = store; this.numbered = numbered; Title = numbered ? "Bingo Cards" : "Jukebox Bingo Cards"; Width = 800; Height = 543;
         count = Ui.Input(settings.PrintCount.ToString(), 70); header = Ui.Input(settings.CardHeader, 450); footer = Ui.Input(settings.CardFooter, 450);
         cellFont = Ui.Input(settings.CardCellFont.ToString(), 70); topMargin = Ui.Input(settings.PrintTopMargin.ToString(), 70); rightMargin = Ui.Input(settings.PrintRightMargin.ToString(), 70);
         thickness = Ui.Input(settings.GridThickness.ToString(), 70); logo = Ui.Input(settings.CardLogo, 370); promoPath = settings.PromoImage;

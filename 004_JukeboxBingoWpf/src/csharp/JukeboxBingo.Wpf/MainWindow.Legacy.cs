@@ -28,8 +28,8 @@ public partial class MainWindow
                     foreach(var n in new[]{"gww_text_folder","Open","gww_text_play","Show","gww_text_stop","Stop","gww_text_save","Save Edits"}.Chunk(2))map[n[0]]=legacyControls[n[1]];
                     map["gww_text"]=text;map["gww_text_fontnamecombo"]=combos[0];map["gww_text_fontsize_ComboBox"]=combos[1];
                     map["gww_text_preview_align_combo"]=combos[2];map["gww_text_shadow_onoff"]=checks[0];
-                    map["gww_text_fore_color"]=ColorButton(inputs[1].Text,v=>Settings.TextForeground=v);
-                    map["gww_text_back_color"]=ColorButton(inputs[2].Text,v=>Settings.TextBackground=v);
+                    map["gww_text_fore_color"]=ColorButton(inputs[1].Text,v=>{Settings.TextForeground=v;TextSettingsChanged();});
+                    map["gww_text_back_color"]=ColorButton(inputs[2].Text,v=>{Settings.TextBackground=v;TextSettingsChanged();});
                     map["gww_text_shadow_color"]=ColorButton(Settings.TextShadowColor,v=>{Settings.TextShadowColor=v;TextSettingsChanged();});
                     map["gww_text_glow_color"]=ColorButton(Settings.TextGlowColor,v=>{Settings.TextGlowColor=v;TextSettingsChanged();});
                     var glow=Ui.Combo(Enumerable.Range(0,11).Select(n=>n.ToString()),Settings.TextGlowRadius.ToString(),180);
@@ -42,11 +42,11 @@ public partial class MainWindow
                     foreach(var n in new[]{"rbingo_newgame","New Game","RBingoCall","Call","RBingoClaim","Claim","ShowRBingo","Show","rbingo_close_shown","Close Display","rbingo_quit","Quit"}.Chunk(2))map[n[0]]=legacyControls[n[1]];
                     map["DoubleBufferedTableLayoutPanel_flashboard"]=hostBoard;map["RBingoLastcalled"]=numberLast;map["RBingoCount"]=numberedCount!;
                     map["rbingo_called_numbers"]=numberedHistory!;map["TableLayoutBingoPattern"]=numberPattern!;map["RBingoAuto_checkBox"]=autoCall;
-                    map["RBingo_NumericUpDown"]=callDelay;var np=Ui.Combo(NumberPatterns.Values.Keys,Settings.NumberPattern,180);np.SelectionChanged+=(_,_)=>{Settings.NumberPattern=np.SelectedItem!.ToString()!;DrawNumbers();};map["RBingo_patterns"]=np;
+                    map["RBingo_NumericUpDown"]=callDelay;var np=Ui.Combo(NumberPatterns.Values.Keys,Settings.NumberPattern,180);np.SelectionChanged+=(_,_)=>{Settings.NumberPattern=np.SelectedItem!.ToString()!;RefillRemainingNumbers();DrawNumbers();};map["RBingo_patterns"]=np;
                     map["RBingo_animate_calls_checkbox"]=Option("Animate Calls",Settings.CallAnimation,v=>Settings.CallAnimation=v);
                     map["RBingo_animate_calls_delay"]=NumberOption(Settings.AnimationSeconds,v=>Settings.AnimationSeconds=v,0,30);
                     map["rbingo_playsounds"]=Option("Sound Effects",Settings.SoundEffects,v=>Settings.SoundEffects=v);
-                    var mark=Ui.Check("Mark flashboard pattern cells",Settings.MarkNumberPattern);mark.Click+=(_,_)=>{Settings.MarkNumberPattern=mark.IsChecked==true;DrawNumbers();};map["rbingo_display_flashboard_patterns"]=mark;
+                    var mark=Ui.Check("Mark flashboard pattern cells",Settings.MarkNumberPattern);mark.Click+=(_,_)=>{Settings.MarkNumberPattern=mark.IsChecked==true;RefillRemainingNumbers();DrawNumbers();};map["rbingo_display_flashboard_patterns"]=mark;
                     string[] numberKeys={"rbingo_pattern_not_selected","rbingo_pattern_background","rbingo_pattern_selected","rbingo_letters_background","rbingo_letters_fore","rbingo_screen_background","rbingo_not_called_background","rbingo_not_called_fore","rbingo_callcount_background","rbingo_callcount_fore","rbingo_lastcalledbox_background","rbingo_lastcalledbox_fore","rbingo_lastcalled_background","rbingo_prev_called_background","rbingo_prev_called_fore","rbingo_last_called_fore","rbingo_background"};
                     foreach(var key in numberKeys)map[key]=ColorButton(Settings.NumberColors.GetValueOrDefault(key,key.EndsWith("fore")?"Black":"White"),v=>{Settings.NumberColors[key]=v;DrawNumbers();});
                     MapMusic(map,"rbingo");break;
@@ -56,8 +56,8 @@ public partial class MainWindow
                     Wire(folderTracks,"Add All","Add Selected");Wire(playlist,"Remove All","Remove Selected");
                     map["player_playlist_random"]=Ui.Button("Shuffle Tracks",()=>{System.Random.Shared.Shuffle(CollectionsMarshal.AsSpan(Settings.Playlist));RefreshPlaylist();});
                     map["use_subfolders"]=Option("Use Subfolders",Settings.MusicSubfolders,v=>Settings.MusicSubfolders=v);
-                    var musicVolume=new Slider{Minimum=0,Maximum=100,Value=(Settings.MusicVolume??Settings.Volume)*100};musicVolume.ValueChanged+=(_,_)=>musicAudio.Volume=musicVolume.Value/100;map["player_vol"]=musicVolume;
-                    var musicProgress=new ProgressBar();musicAudio.Progress+=(progress,_)=>musicProgress.Value=progress;
+                    var musicVolume=new Slider{Minimum=0,Maximum=100,Value=(Settings.MusicVolume??Settings.Volume)*100};musicVolume.ValueChanged+=(_,_)=>musicAudio.Volume=(Settings.MusicVolume=musicVolume.Value/100).Value;map["player_vol"]=musicVolume;
+                    var musicProgress=new ProgressBar();musicAudio.Progress+=(progress,duration)=>{musicProgress.Maximum=Math.Max(1,duration);musicProgress.Value=progress;};
                     map["PlayerProgressBar"]=musicProgress;
                     var playlistName=Ui.Input(Settings.PlaylistName,180);
                     playlistName.TextChanged+=(_,_)=>Settings.PlaylistName=playlistName.Text;
@@ -88,7 +88,7 @@ public partial class MainWindow
                     var tieStart=Ui.Button("Start",()=>{if(tieTimer.IsEnabled)originalStop.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));else{originalStart.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));((Button)legacyControls["tb_start"]).Content="Stop";}});map["tb_start"]=tieStart;map["tb_closedisplay"]=Ui.Button("Close Display",()=>{HideAudience();tieFlashTimer.Stop();tieValue.Text=tieResult;});
                     map["GLabel1"]=tieValue;map["tb_flash"]=checks[1];map["tb_loop_combo"]=combos[1];map["tb_instant_stop_combo"]=combos[2];map["tb_slow_stop_combo"]=combos[3];
                     map["tb_stop_slowly"]=Radio("Stop Slowly","tie-stop",checks[0].IsChecked==true,()=>{checks[0].IsChecked=true;Settings.TieSlowStop=true;});map["tb_stop_instantly"]=Radio("Stop Instantly","tie-stop",checks[0].IsChecked!=true,()=>{checks[0].IsChecked=false;Settings.TieSlowStop=false;});
-                    foreach(var by in new[]{"light","dark"}){string style=by=="light"?"Light":"Dark";map["tb_style_"+by]=Radio(style,"tie-style",Settings.TieStyle==style,()=>Settings.TieStyle=style);}
+                    foreach(var by in new[]{"light","dark"}){string style=by=="light"?"Light":"Dark";map["tb_style_"+by]=Radio(style,"tie-style",Settings.TieStyle==style,()=>{Settings.TieStyle=style;combos[0].SelectedItem=style;});}
                     map["tb_run_fore_color"]=ColorButton(inputs[0].Text,v=>{Settings.TieRunColor=v;inputs[0].Text=v;});map["tb_end_fore_color"]=ColorButton(inputs[1].Text,v=>{Settings.TieEndColor=v;inputs[1].Text=v;});
                     foreach(var n in new[]{"tb_music_play","Music Play","tb_music_next","Music Next","tb_music_pause","Music Pause","tb_music_stop","Music Stop"}.Chunk(2))map[n[0]]=legacyControls[n[1]];break;
                 case "Music Validate":

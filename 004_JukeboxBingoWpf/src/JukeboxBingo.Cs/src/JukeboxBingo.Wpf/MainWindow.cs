@@ -59,9 +59,9 @@ public partial class MainWindow : Window
         map["TextBox2"]=editor; map["Button1"]=Ui.Button("Clear Text", ()=>editor.Clear());
         map["alignment"]=align; map["text_case"]=casing; map["slide_background"]=background;
         map["textslide_shadow"]=shadow; map["textslide_glow"]=glow; map["Label120"]=container;
-        map["slide_text_fore_color"]=ColorButton(fg,c=>fg=c);
-        map["slide_text_shadow_color"]=ColorButton(sc,c=>sc=c);
-        map["slide_text_glow_color"]=ColorButton(gc,c=>gc=c);
+        map["slide_text_fore_color"]=ColorButton(fg,c=>{fg=c;update();});
+        map["slide_text_shadow_color"]=ColorButton(sc,c=>{sc=c;update();});
+        map["slide_text_glow_color"]=ColorButton(gc,c=>{gc=c;update();});
         map["slide_save"]=Ui.Button("Create Graphic", SaveTextGraphic);
         editor.TextChanged+=(_,_)=>update(); align.SelectionChanged+=(_,_)=>update(); casing.SelectionChanged+=(_,_)=>update(); background.SelectionChanged+=(_,_)=>update();
         shadow.Click+=(_,_)=>{ glow.IsChecked=false; update(); }; glow.Click+=(_,_)=>{ shadow.IsChecked=false;update();}; update();
@@ -79,13 +79,13 @@ public partial class MainWindow : Window
         string back = "Black", textColor = "White";
         void RefreshMessage()
         {
-            messageText.Text = message.Text; messageText.Foreground = Ui.Brush(textColor);
+            messageText.Text = message.Text; messageText.Foreground = Ui.Brush(textColor); messageCanvas.Background = Ui.Brush(back);
             var source = (string?)choices.SelectedItem; imageLayer.Source = images.FirstOrDefault(p => Path.GetFileNameWithoutExtension(p) == source) is { } file ? Ui.Bitmap(file) : null;
         }
-        choices.SelectionChanged += (_, _) => RefreshMessage(); message.TextChanged += (_, _) => RefreshMessage();
+        choices.SelectionChanged += (_, _) => RefreshMessage(); message.TextChanged += (_, _) => RefreshMessage(); RefreshMessage();
         map["ComboBox2"]=choices; map["message_message"]=message; map["Label121"]=messageCanvas;
-        map["message_back_color"]=ColorButton(back,c=>back=c);
-        map["message_text_fore_color"]=ColorButton(textColor,c=>textColor=c);
+        map["message_back_color"]=ColorButton(back,c=>{back=c;RefreshMessage();});
+        map["message_text_fore_color"]=ColorButton(textColor,c=>{textColor=c;RefreshMessage();});
         map["message_save"]=Ui.Button("Create", CreateMessageImage);
         void CreateMessageImage()
         {
