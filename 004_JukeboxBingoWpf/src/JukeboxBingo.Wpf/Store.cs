@@ -34,8 +34,8 @@ public static partial class ValidationFiles{public const string InstalledDirecto
  static bool Same(string first,string second){using var a=File.OpenRead(first);using var b=File.OpenRead(second);return System.Security.Cryptography.SHA256.HashData(a).SequenceEqual(System.Security.Cryptography.SHA256.HashData(b));}
  public static string Ensure(Store store,bool forWriting=false)=>Ensure(store,forWriting,null);
  public static string Ensure(Store store,bool forWriting,string? subfolder){
- var dir=subfolder is null?DirectoryFor(store):Path.Combine(DirectoryFor(store),subfolder);
- if(store.IsDefaultLocation)CopyExisting(subfolder is null?InstalledDirectory:Path.Combine(InstalledDirectory,subfolder),dir);else Directory.CreateDirectory(dir);
+ var dir=Path.Combine(DirectoryFor(store),subfolder??"");
+ if(store.IsDefaultLocation)CopyExisting(Path.Combine(InstalledDirectory,subfolder??""),dir);else Directory.CreateDirectory(dir);
  return dir;}
  public static void CopyExisting(string source,string destination){
  Directory.CreateDirectory(destination);
