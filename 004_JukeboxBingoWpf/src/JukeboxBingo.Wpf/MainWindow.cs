@@ -32,7 +32,7 @@ public partial class MainWindow:Window
             string? validationPath=null;
             if(response==MessageBoxResult.Yes)
             {
-                validationPath=Ui.Open("Verification Files|*.dat","Select the file matching your bingo cards",ValidationFiles.Ensure(Store,false));
+                validationPath=Ui.Open("Verification Files|*.dat","Select the file matching your bingo cards",Directory.Exists(Settings.BingoCardsFolder)?Settings.BingoCardsFolder:ValidationFiles.Ensure(Store,false));
                 if(validationPath==null) return;
             }
             status.Text="Selecting game tracks…";
@@ -67,7 +67,7 @@ public partial class MainWindow:Window
                     Game,
                     CurrentProgressivePlan());
             verification=loaded;
-            LegacyPages["Jukebox Bingo"].Elements["veri_bingo"].Visibility=loaded==null?Visibility.Collapsed:Visibility.Visible;
+            LegacyPages["Jukebox Bingo"].Elements["veri_bingo"].Visibility=loaded==null&&selectedPlayType!="Progressive Play"?Visibility.Collapsed:Visibility.Visible;
             gameLoaded=true;
             StartRoundTimer();
             start.Content="Play";
@@ -190,7 +190,7 @@ public partial class MainWindow:Window
         if(pending!=null && MessageBox.Show("Replay the last track?\nChoose No to continue with the next track.","Recover game",MessageBoxButton.YesNo)==MessageBoxResult.Yes) recovered.Current--;
         openingTrack=null;
         gameAudio.Stop();Game=recovered;verification=card;
-        LegacyPages["Jukebox Bingo"].Elements["veri_bingo"].Visibility=card==null?Visibility.Collapsed:Visibility.Visible;
+        LegacyPages["Jukebox Bingo"].Elements["veri_bingo"].Visibility=card==null&&Game.PlayType!="Progressive Play"?Visibility.Collapsed:Visibility.Visible;
         gameLoaded=true;
         StartRoundTimer();
         updating=true;size.SelectedIndex=Game.GridSize-2;pattern.SelectedItem=Game.Pattern;playType.SelectedItem=Game.PlayType;updating=false;

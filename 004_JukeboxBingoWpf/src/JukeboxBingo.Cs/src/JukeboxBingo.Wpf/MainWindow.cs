@@ -196,8 +196,8 @@ public partial class MainWindow : Window
         start.MouseRightButtonUp+=(_,_)=>Guard(RecoverGame);
         display.Click+=(_,_)=>Guard(ToggleAudience);
         playType.SelectionChanged+=(_,_)=>{if(!updating)UpdateProgressivePlanControls();};
-        size.SelectionChanged+=(_,_)=>{if(updating)return;if(size.SelectedIndex>0)Game.GridSize=size.SelectedIndex+2;DrawHostPattern();RefreshSong();UpdateWinningCards();Save();};
-        pattern.SelectionChanged+=(_,_)=>{if(updating)return;Game.Pattern=pattern.SelectedItem as string??"Select Pattern";DrawHostPattern();RefreshSong();UpdateWinningCards();Save();};
+        size.SelectionChanged+=(_,_)=>{if(updating||!gameLoaded)return;if(size.SelectedIndex>0)Game.GridSize=size.SelectedIndex+2;DrawHostPattern();RefreshSong();UpdateWinningCards();Save();};
+        pattern.SelectionChanged+=(_,_)=>{if(updating||!gameLoaded)return;Game.Pattern=pattern.SelectedItem as string??"Select Pattern";DrawHostPattern();RefreshSong();UpdateWinningCards();Save();};
         showPattern.Checked+=(_,_)=>RefreshSong();
         showPattern.Unchecked+=(_,_)=>RefreshSong();
         var volume=new Slider{Minimum=0,Maximum=100,Value=Settings.Volume*100,Width=200,Margin=new(8)};

@@ -151,6 +151,10 @@ using System.Reflection; using System.Windows; using System.Windows.Controls; us
  DockPanel content=new();
   DockPanel.SetDock(version,Dock.Bottom);
   content.Children.Add(version);
+  var print=Ui.Row(Rehome(legacyControls["Print Jukebox Cards"]),Rehome(legacyControls["Print Bingo Cards"]));
+  print.HorizontalAlignment=HorizontalAlignment.Center;
+  DockPanel.SetDock(print,Dock.Bottom);
+  content.Children.Add(print);
   content.Children.Add(image);
   Border holder=new(){Tag="HomeLogoSurface",Child=content};
   holder.SetResourceReference(Border.BackgroundProperty,"PageBrush");
