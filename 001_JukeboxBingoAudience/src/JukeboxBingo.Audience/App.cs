@@ -201,6 +201,7 @@ public sealed class App : System.Windows.Application
         }
         finally
         {
+            writer = null;
             await Dispatcher.InvokeAsync(Shutdown);
         }
     }

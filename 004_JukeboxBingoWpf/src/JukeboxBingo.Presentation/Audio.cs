@@ -292,7 +292,7 @@ public sealed class Audio : IDisposable
 		if (!opened) return;
 		if (Loop)
 		{
-			PlaybackPosition = 0;
+			PlaybackPosition = start;
 			elapsed = 0;
 			last = DateTime.UtcNow;
 			PlayBackend();

@@ -189,6 +189,8 @@ public partial class MainWindow : Window
         delay.ToolTip = "Seconds per image; 0 advances manually. Videos play to the end.";
         loop.Checked += (_, _) => { Settings.LoopSlides = true; Save(); };
         loop.Unchecked += (_, _) => { Settings.LoopSlides = false; Save(); };
+        shuffle.Checked += (_, _) => { Settings.ShuffleSlides = true; Save(); };
+        shuffle.Unchecked += (_, _) => { Settings.ShuffleSlides = false; Save(); };
         delay.TextChanged += (_, _) => { if (double.TryParse(delay.Text, out double seconds) && seconds >= 0) { Settings.SlideSeconds = seconds; Save(); ScheduleSlideAdvance(); } };
         var buttons = Ui.Row(Ui.Button("Folder", () => { if (Ui.Folder(Settings.SlideFolder) is {} folder) { Settings.SlideFolder = folder; LoadSlideLibrary(); } }), Ui.Button("Previous", () => MoveSlideshow(-1)), Ui.Button("Start", () => Guard(StartSlideshow)), Ui.Button("Next", () => MoveSlideshow(1)), Ui.Button("Pause", ToggleSlideshowPause), Ui.Button("Stop", HideAudience), loop, shuffle, Ui.Label("Seconds"), delay);
         var lists = Ui.Row(Ui.Button("Add All", () => { Settings.Slides.AddRange(slideFolder.Items.Cast<string>()); RefreshSlideSelection(); }), Ui.Button("Add Selected", () => { Settings.Slides.AddRange(slideFolder.SelectedItems.Cast<string>()); RefreshSlideSelection(); }), Ui.Button("Remove Selected", () => { foreach (var item in slideSelected.SelectedItems.Cast<string>().ToArray()) Settings.Slides.Remove(item); RefreshSlideSelection(); }), Ui.Button("Remove All", () => { Settings.Slides.Clear(); RefreshSlideSelection(); }));

@@ -19,7 +19,8 @@ internal static class SlideshowLifecycleTests
         using var video = new IsolatedSlideVideo(Path.GetDirectoryName(file)!, null);
         video.Open(clip);
         video.FirstFrame.Wait(TimeSpan.FromSeconds(6));
-        File.WriteAllText(file, JsonSerializer.Serialize(new { id = video.WorkerId, started = video.WorkerStartedUtc }));
+        File.WriteAllText(file + ".tmp", JsonSerializer.Serialize(new { id = video.WorkerId, started = video.WorkerStartedUtc }));
+        File.Move(file + ".tmp", file, true);
         Thread.Sleep(Timeout.Infinite);
     }
 
@@ -34,6 +35,7 @@ internal static class SlideshowLifecycleTests
             if (!pass) throw new InvalidOperationException(name);
         }
         var pidFile = Path.Combine(output, "owner-worker.json");
+        File.Delete(pidFile);
         var startInfo = new ProcessStartInfo(Environment.ProcessPath!)
         {
             UseShellExecute = false,
