@@ -24,13 +24,13 @@ public static class NumberVerification
     public static NumberClaim Check(CardSet set,int card,IEnumerable<int> calls,string pattern)
     {
         var cells=set.Card(card); if(cells.Length!=25)throw new InvalidOperationException("Card number not found in the selected set.");
-        var called=new HashSet<int>(calls); var called25=cells.Select(c=>c.Free||called.Contains(int.Parse(c.Path))).ToArray();
+        var called=new HashSet<int>(calls); var marked=cells.Select(c=>c.Free||called.Contains(int.Parse(c.Path))).ToArray();
         HashSet<int>[] masks;
         if(pattern=="None")masks=Patterns.Masks(5,"1 Line (H,V,D)",null);
         else{
             if(!NumberPatterns.Values.TryGetValue(pattern,out var bits))throw new InvalidOperationException("Select a valid Bingo pattern.");
             masks=new[]{bits.Select((bit,i)=>(bit,i)).Where(x=>x.bit!='0').Select(x=>x.i).ToHashSet()};
         }
-        return new(cells,called25,masks.SelectMany(m=>m).ToHashSet(),masks.Any(m=>m.Count>0&&m.All(i=>called25[i])));
+        return new(cells,marked,masks.SelectMany(m=>m).ToHashSet(),masks.Any(m=>m.Count>0&&m.All(i=>marked[i])));
     }
 }
