@@ -44,7 +44,7 @@ internal static class AudiencePlacementTests
 			"The Windows primary flag takes precedence over enumeration order",
 			Monitors.SecondScreen([left, primary]) == left);
 		var monitors = Monitors.List();
-		var endToStart = monitors.Single(monitor => monitor.IsPrimary);
+		var primaryMonitor = monitors.Single(monitor => monitor.IsPrimary);
 		var second = Monitors.SecondScreen(monitors);
 		if (second is null)
 		{
@@ -55,7 +55,7 @@ internal static class AudiencePlacementTests
 			Wait(() => clientError != null);
 			Check("Single-screen companion declines to show", clientError != null && !client.IsVisible);
 		}
-		else CheckTwoScreens(output, endToStart, second, Check);
+		else CheckTwoScreens(output, primaryMonitor, second, Check);
 		File.WriteAllText(
 			Path.Combine(output, "audience-placement.json"),
 			System.Text.Json.JsonSerializer.Serialize(
@@ -75,8 +75,8 @@ internal static class AudiencePlacementTests
 		var client = (AudienceClient)InvokeMethod(host, "Audience")!;
 		JukeboxBingo.Core.AudienceMessage? last = null;
 		client.CommandSent += message => last = message;
-		var seen = host.LegacyPages["Jukebox Bingo"].Elements;
-		var displayToggle = (Button)seen["display_onoff_Bingo"];
+		var controls = host.LegacyPages["Jukebox Bingo"].Elements;
+		var displayToggle = (Button)controls["display_onoff_Bingo"];
 		host.Show();
 		try
 		{
@@ -119,7 +119,7 @@ internal static class AudiencePlacementTests
 			};
 			typeof(MainWindow).GetField("gameLoaded", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
 				.SetValue(host, true);
-			((System.Windows.Controls.ComboBox)seen["grid_cells"]).SelectedIndex = 1;
+			((System.Windows.Controls.ComboBox)controls["grid_cells"]).SelectedIndex = 1;
 			InvokeMethod(host, "ShowAudience", "slides");
 			Wait(() => Acknowledged() && OnMonitor(primary));
 			check(
@@ -167,7 +167,7 @@ internal static class AudiencePlacementTests
 			probe.Start();
 			try
 			{
-				Click((Button)seen["veri_bingo"]);
+				Click((Button)controls["veri_bingo"]);
 			}
 			finally
 			{
