@@ -85,9 +85,9 @@ internal static class HandoffTests
         var good = Path.Combine(Path.GetDirectoryName(output)!, "fixture-audio.mp3");
         recovered.Game = new GameState { Tracks = new List<Track?> { new Track(bad, "Bad", "File", 0), new Track(good, "Good", "File", 0) }, Pattern = "Blackout", GridSize = 3 };
         typeof(MainWindow).GetField("gameLoaded", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(recovered, true);
-        var qa = recovered.LegacyPages["Jukebox Bingo"].Elements;
-        ((ComboBox)qa["grid_cells"]).SelectedIndex = 1;
-        var startButton = (Button)qa["Start_Next_Bingo"];
+        var controls = recovered.LegacyPages["Jukebox Bingo"].Elements;
+        ((ComboBox)controls["grid_cells"]).SelectedIndex = 1;
+        var startButton = (Button)controls["Start_Next_Bingo"];
         var audio = Field<Audio>(recovered, "gameAudio");
         // The first press selects the song. Repeated presses while the decoder
         // is busy are deliberate presentation controls, not a request to start a
