@@ -79,7 +79,7 @@ internal static class ModernConversionTests
         var host = new MainWindow(Path.Combine(report, "host-data"));
         var tabs = Field<TabControl>(host, "tabs");
         var playType = Field<ComboBox>(host, "playType");
-        var btn = host.LegacyPages["Jukebox Bingo"].Elements;
+        var jukebox = host.LegacyPages["Jukebox Bingo"].Elements;
         var bingo = host.LegacyPages["Bingo"].Elements;
         tabs.SelectedItem = tabs.Items.Cast<TabItem>().Single(t => t.Header.ToString() == "Jukebox Bingo");
         host.Show();
@@ -144,7 +144,7 @@ internal static class ModernConversionTests
                     var content = (FrameworkElement)host.Content!;
                     Rendering.Save(content, Path.Combine(report,
                         $"{tabName.Replace(' ', '-')}-{(dark ? "dark" : "light")}-{size.Item1}.png"), size.Item1, size.Item2);
-                    var call = tabName == "Bingo" ? bingo["RBingoCall"] : btn["Start_Next_Bingo"];
+                    var call = tabName == "Bingo" ? bingo["RBingoCall"] : jukebox["Start_Next_Bingo"];
                     var toolbarBounds = call.TransformToAncestor(content).TransformBounds(
                         new Rect(0, 0, call.ActualWidth, call.ActualHeight));
                     check($"{tabName} {(dark ? "dark" : "light")} toolbar fits {size.Item1}x{size.Item2}",
@@ -162,8 +162,8 @@ internal static class ModernConversionTests
         SetField(host, "verification", set);
         SetField(host, "gameLoaded", true);
         SetField(host, "updating", true);
-        ((ComboBox)btn["grid_cells"]).SelectedIndex = 1;
-        ((ComboBox)btn["ComboBox5"]).SelectedItem = host.Game.Pattern;
+        ((ComboBox)jukebox["grid_cells"]).SelectedIndex = 1;
+        ((ComboBox)jukebox["ComboBox5"]).SelectedItem = host.Game.Pattern;
         SetField(host, "updating", false);
         typeof(MainWindow).GetMethod("UpdateProgressivePlanControls", Private)!.Invoke(host, null);
         host.Settings.LoserSound = "None";
@@ -172,7 +172,7 @@ internal static class ModernConversionTests
         tabs.SelectedItem = tabs.Items.Cast<TabItem>().Single(t => t.Header.ToString() == "Jukebox Bingo");
         check("Running progressive game locks its saved pattern-plan button", !Field<Button>(host, "progressivePlanButton").IsEnabled);
 
-        var verify = (Button)btn["veri_bingo"];
+        var verify = (Button)jukebox["veri_bingo"];
         var lastClaimBoardCorrect = true;
 
         bool VerifyFlow(bool cancel, string? renderName)
@@ -234,14 +234,14 @@ internal static class ModernConversionTests
             VerifyFlow(false, "claim-not-winning.png") && host.Game.ProgressiveStage == stageBeforeVerification);
         check("Themed actual verification preserves unplayed and played cell colors", lastClaimBoardCorrect);
         check("Verification selects manual advance rather than continuing playback",
-            ((RadioButton)btn["RadioButton_ManualPlay_Bingo"]).IsChecked.GetValueOrDefault() &&
+            ((RadioButton)jukebox["RadioButton_ManualPlay_Bingo"]).IsChecked.GetValueOrDefault() &&
             !host.GamePlaybackActive);
 
-        var cards = set.Card(1);
+        var card = set.Card(1);
         foreach (var stage in new[] { 1, 2, 3 })
         {
             foreach (var cell in Patterns.Masks(game.GridSize, host.Game.Pattern).First())
-                if (!cards[cell].Free) host.Game.Played.Add(cards[cell].Path);
+                if (!card[cell].Free) host.Game.Played.Add(card[cell].Path);
             var cumulative = new HashSet<string>(host.Game.Played, StringComparer.OrdinalIgnoreCase);
             var advanced = VerifyFlow(false, $"claim-winning-stage-{stage}.png");
             check($"Winning claim stage {stage} keeps played pattern cells green", lastClaimBoardCorrect);
