@@ -39,9 +39,9 @@ internal static class PlaybackAdjustmentTests
             w.Write(System.Text.Encoding.ASCII.GetBytes("data")); w.Write(20 * 44100 * 2);
             w.Write(new byte[20 * 44100 * 2]);
         }
-        using (var a = new Audio())
+        using (var audio = new Audio())
         {
-            var s = new Core.Settings
+            var settings = new Core.Settings
             {
                 ClipSeconds = 1,
                 Volume = 0,
@@ -51,45 +51,45 @@ internal static class PlaybackAdjustmentTests
                 ReplayFromPause = false
             };
             int ends = 0;
-            a.Ended += () => ends++;
-            a.Play(path, s, true);
-            Open(a);
+            audio.Ended += () => ends++;
+            audio.Play(path, settings, true);
+            Open(audio);
             Pump(.2);
-            check("Timing controls open real media", a.Playing);
+            check("Timing controls open real media", audio.Playing);
 
-            a.Pause();
-            var position = a.Position;
-            var remaining = a.ClipRemaining;
+            audio.Pause();
+            var position = audio.Position;
+            var remaining = audio.ClipRemaining;
             check("Plus adds exactly five seconds to the current clip",
-                a.AdjustClipSeconds(5) && a.ClipDuration == 6 && Math.Abs(a.ClipRemaining - remaining - 5) < .001);
-            check("Adding time does not seek the track", Math.Abs(a.Position - position) < .02);
+                audio.AdjustClipSeconds(5) && audio.ClipDuration == 6 && Math.Abs(audio.ClipRemaining - remaining - 5) < .001);
+            check("Adding time does not seek the track", Math.Abs(audio.Position - position) < .02);
             Pump(.15);
-            check("Adjusted countdown remains frozen while paused", Math.Abs(a.ClipRemaining - remaining - 5) < .001);
-            check("Timing adjustment leaves saved clip duration unchanged", s.ClipSeconds == 1);
-            a.TogglePause();
+            check("Adjusted countdown remains frozen while paused", Math.Abs(audio.ClipRemaining - remaining - 5) < .001);
+            check("Timing adjustment leaves saved clip duration unchanged", settings.ClipSeconds == 1);
+            audio.TogglePause();
             Pump(1.1);
-            check("Extended track plays beyond its original end", a.Playing && ends == 0);
-            check("Minus removes exactly five seconds", a.AdjustClipSeconds(-5) && a.ClipDuration == 1);
+            check("Extended track plays beyond its original end", audio.Playing && ends == 0);
+            check("Minus removes exactly five seconds", audio.AdjustClipSeconds(-5) && audio.ClipDuration == 1);
             Pump(.2);
-            check("Shortening past elapsed time ends the clip once", !a.Busy && ends == 1);
-            check("Idle timing adjustment cannot start playback", !a.AdjustClipSeconds(5) && !a.Busy && ends == 1);
+            check("Shortening past elapsed time ends the clip once", !audio.Busy && ends == 1);
+            check("Idle timing adjustment cannot start playback", !audio.AdjustClipSeconds(5) && !audio.Busy && ends == 1);
 
-            a.Play(path, s, true);
-            Open(a);
-            check("Next track resets temporary time adjustment", a.ClipDuration == s.ClipSeconds);
-            a.Stop();
+            audio.Play(path, settings, true);
+            Open(audio);
+            check("Next track resets temporary time adjustment", audio.ClipDuration == settings.ClipSeconds);
+            audio.Stop();
 
-            a.Play(path, s, false);
-            Open(a);
-            check("Clip controls cannot change ordinary music playback", !a.AdjustClipSeconds(5) && a.Playing);
-            a.Stop();
+            audio.Play(path, settings, false);
+            Open(audio);
+            check("Clip controls cannot change ordinary music playback", !audio.AdjustClipSeconds(5) && audio.Playing);
+            audio.Stop();
         }
 
-        var w2 = new MainWindow(Path.Combine(output, "adjustment-host-data"));
-        w2.Show();
+        var host = new MainWindow(Path.Combine(output, "adjustment-host-data"));
+        host.Show();
         try
         {
-            var controls = w2.LegacyPages["Jukebox Bingo"].Elements;
+            var controls = host.LegacyPages["Jukebox Bingo"].Elements;
             var plus = (Button)controls["jb_bingo_increase_play_time"];
             var minus = (Button)controls["jb_bingo_reduce_play_time"];
             check("Idle plus/minus controls are disabled", !plus.IsEnabled && !minus.IsEnabled);
@@ -103,10 +103,10 @@ internal static class PlaybackAdjustmentTests
                 side.Rows == 1 && side.Children.Count == 2 && side.Children[0] == minus &&
                 side.Children[1] == plus && !controls.ContainsKey("JBBingo_timer"));
             var audio = (Audio)typeof(MainWindow).GetField("gameAudio",
-                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(w2)!;
-            w2.Settings.ClipSeconds = 15; w2.Settings.Volume = 0; w2.Settings.StartPercent = 0;
-            w2.Settings.RandomStart = false;
-            audio.Play(path, w2.Settings, true);
+                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(host)!;
+            host.Settings.ClipSeconds = 15; host.Settings.Volume = 0; host.Settings.StartPercent = 0;
+            host.Settings.RandomStart = false;
+            audio.Play(path, host.Settings, true);
             Open(audio);
             Pump(.1);
             check("Plus/minus enable for an active game clip", plus.IsEnabled && minus.IsEnabled);
@@ -121,15 +121,15 @@ internal static class PlaybackAdjustmentTests
             check("Minus button restores five seconds without seeking",
                 Math.Abs(audio.ClipRemaining - before) < .001 && Math.Abs(audio.Position - position) < .02 &&
                 ((ProgressBar)controls["ProgressBar_Bingo"]).Maximum == 15);
-            var tabs = ((DockPanel)w2.Content).Children.OfType<TabControl>().Single();
+            var tabs = ((DockPanel)host.Content).Children.OfType<TabControl>().Single();
             tabs.SelectedItem = tabs.Items.Cast<TabItem>().Single(t => t.Header.ToString() == "Jukebox Bingo");
-            w2.UpdateLayout();
-            Rendering.Save((FrameworkElement)w2.Content,
+            host.UpdateLayout();
+            Rendering.Save((FrameworkElement)host.Content,
                 Path.Combine(output, "jukebox-time-controls.png"), 1280, 700);
             audio.Stop();
             check("Stopping disables timing controls", !plus.IsEnabled && !minus.IsEnabled);
         }
-        finally { w2.Close(); }
+        finally { host.Close(); }
     }
 }
 
