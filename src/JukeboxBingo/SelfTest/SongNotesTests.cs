@@ -62,12 +62,12 @@ internal static class SongNotesTests
             MediaCatalog.ReadComment(blankPath) == "" &&
             MediaCatalog.ReadComment(unreadablePath) == "");
         string[] mediaHashes = tracks.Select(t => Hash(t.Path)).ToArray();
-        string host = Path.Combine(output, "song-notes-host");
-        new Store(host).Save("settings", new Settings {
+        string dataDirectory = Path.Combine(output, "song-notes-host");
+        new Store(dataDirectory).Save("settings", new Settings {
             BingoFolder = media, Volume = 0, ClipSeconds = 15, StartPercent = 0,
             RandomStart = false, FadeIn = false, FadeOut = false });
 
-        var window = new MainWindow(host);
+        var window = new MainWindow(dataDirectory);
         var bingo = window.LegacyPages["Jukebox Bingo"].Elements;
         var notes = (TextBox)bingo["JukeboxSongNotes"];
         var history = (TextBox)bingo["Label1"];
@@ -80,8 +80,8 @@ internal static class SongNotesTests
         var mode = (ComboBox)((StackPanel)cells.Parent).Children[0];
         var audio = (Audio)typeof(MainWindow).GetField("gameAudio", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(window);
         var tabs = ((DockPanel)window.Content).Children.OfType<System.Windows.Controls.TabControl>().Single();
-        var game = tabs.Items.Cast<System.Windows.Controls.TabItem>().Single(t => Equals(t.Header, "Jukebox Bingo"));
-        tabs.SelectedItem = game;
+        var gameTab = tabs.Items.Cast<System.Windows.Controls.TabItem>().Single(t => Equals(t.Header, "Jukebox Bingo"));
+        tabs.SelectedItem = gameTab;
         window.Show();
         try
         {
@@ -238,7 +238,7 @@ internal static class SongNotesTests
         check("Track changes leave the round start intact", window.Game.RoundStartedUtc == roundStartedUtc);
         check("Quitting clears comments and resets the elapsed display",
             notes.Text == "" && elapsed.Text == "00:00");
-        tabs.SelectedItem = game;
+        tabs.SelectedItem = gameTab;
         WithNativeAnswer("Recover game", 7, () => start.RaiseEvent(
             new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Right) {
                 RoutedEvent = UIElement.MouseRightButtonUpEvent }));
@@ -248,7 +248,7 @@ internal static class SongNotesTests
             window.Game.RoundStartedUtc == roundStartedUtc && elapsed.Text != "00:00:00");
         WithNativeAnswer("Game not finished", 6, () => Click(quit));
 
-        tabs.SelectedItem = game;
+        tabs.SelectedItem = gameTab;
         mode.SelectedItem = "Progressive Play";
         window.UpdateLayout();
         var choosePatterns = ((Grid)notes.Parent).Children.OfType<Grid>()
