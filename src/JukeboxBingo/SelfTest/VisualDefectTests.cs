@@ -95,19 +95,19 @@ internal static class VisualDefectTests
         check("Result fix preserves the user's free-text shadow option", freeText.Message.Parent is System.Windows.Controls.Border border && border.Effect is System.Windows.Media.Effects.DropShadowEffect shadow && shadow.Color == System.Windows.Media.Colors.Red);
         audience.Close();
 
-        var process = new AudienceClient(null);
+        var client = new AudienceClient(null);
         try
         {
-            process.Show(1);
-            process.Result("We Have A Winner", settings);
+            client.Show(1);
+            client.Result("We Have A Winner", settings);
             var snapshot = Path.Combine(work, "winner-companion.png");
-            var sent = process.Send(new AudienceMessage { Command = "snapshot", Path = snapshot });
+            var sent = client.Send(new AudienceMessage { Command = "snapshot", Path = snapshot });
             var deadline = DateTime.UtcNow.AddSeconds(15);
-            while (process.Acknowledged < sent && DateTime.UtcNow < deadline) Pump(.1);
-            check("Separate audience process receives shadow-free winner result", process.Acknowledged >= sent && File.Exists(snapshot) && RedPixels(snapshot) == 0);
-            process.Close();
+            while (client.Acknowledged < sent && DateTime.UtcNow < deadline) Pump(.1);
+            check("Separate audience process receives shadow-free winner result", client.Acknowledged >= sent && File.Exists(snapshot) && RedPixels(snapshot) == 0);
+            client.Close();
             Pump(.2);
         }
-        finally { process.Dispose(); }
+        finally { client.Dispose(); }
     }
 }
