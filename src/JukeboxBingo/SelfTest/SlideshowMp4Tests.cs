@@ -49,8 +49,8 @@ internal static class SlideshowMp4Tests
                 available.Items.Cast<string>().SequenceEqual([clip, still]));
 
             // The unchanged Add All command preserves the mixed playlist exactly in folder order.
-            ((System.Windows.Controls.MenuItem)((System.Windows.Controls.ContextMenu)available.ContextMenu!)
-                .Items.OfType<System.Windows.Controls.MenuItem>().Single(item => Equals(item.Header, "Add All")))
+            available.ContextMenu!
+                .Items.OfType<System.Windows.Controls.MenuItem>().Single(item => Equals(item.Header, "Add All"))
                 .RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.MenuItem.ClickEvent));
             check("Existing Add All adds the mixed playlist in order",
                 host.Settings.Slides.SequenceEqual([clip, still]));
