@@ -55,7 +55,7 @@ internal static class SlideshowMp4Tests
             check("Existing Add All adds the mixed playlist in order",
                 host.Settings.Slides.SequenceEqual([clip, still]));
 
-            void Button(string name) => ((System.Windows.Controls.Button)controls[name])
+            void Click(string name) => ((System.Windows.Controls.Button)controls[name])
                 .RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
             void Wait(string name, Func<bool> ready, int seconds = 12)
             {
@@ -72,7 +72,7 @@ internal static class SlideshowMp4Tests
                 return path;
             }
 
-            Button("slideshow_start");
+            Click("slideshow_start");
             Wait("The isolated decoder supplies an actual MP4 frame",
                 () => Field<IsolatedSlideVideo>(host, "slideVideo")?.Image is System.Windows.Media.Imaging.WriteableBitmap
                     && preview.Source is System.Windows.Media.Imaging.WriteableBitmap);
@@ -82,7 +82,7 @@ internal static class SlideshowMp4Tests
             check("MP4 is not cut off by still interval",
                 Field<string>(host, "activeSlidePath") == clip && !timer.IsEnabled && Field<IsolatedSlideVideo>(host, "slideVideo") == player);
 
-            Button("slideshow_pause");
+            Click("slideshow_pause");
             Pump(.25);
             double pausedAt = player.Position;
             Pump(.3);
@@ -93,7 +93,7 @@ internal static class SlideshowMp4Tests
             var clock = (System.Windows.Controls.TextBox)controls["slide_clock_DateTimePicker"];
             clock.Text = DateTime.Now.AddMinutes(2).ToString("yyyy-MM-dd HH:mm:ss");
             ((System.Windows.Controls.TextBox)controls["slide_clock_game"]).Text = "Jukebox Bingo";
-            Button("slide_clock_start");
+            Click("slide_clock_start");
             var clockFrame = new System.Windows.Media.Imaging.FormatConvertedBitmap(
                 Ui.Bitmap(Snapshot("mp4-with-clock.png")), System.Windows.Media.PixelFormats.Bgra32, null, 0);
             var clockLowerEdge = new byte[4];
@@ -106,12 +106,12 @@ internal static class SlideshowMp4Tests
                 videoTop.Where((value, index) => index % 4 != 3 && value > 40).Take(1001).Count() > 1000);
 
             // Pause/Resume must not restart or spawn another decoder for the existing item.
-            Button("slideshow_start");
+            Click("slideshow_start");
             check("Start resumes the same decoder", Field<IsolatedSlideVideo>(host, "slideVideo") == player);
             Wait("Automatic slideshow advances to PNG at natural MP4 end",
                 () => Field<string>(host, "activeSlidePath") == still && Field<IsolatedSlideVideo>(host, "slideVideo") == null
                     && preview.Source is System.Windows.Media.Imaging.BitmapImage);
-            Button("slideshow_stop");
+            Click("slideshow_stop");
             check("Stop closes the slideshow and releases the decoder",
                 !timer.IsEnabled && Field<IsolatedSlideVideo>(host, "slideVideo") == null
                     && !Field<AudienceClient>(host, "audience").IsVisible);
@@ -119,14 +119,14 @@ internal static class SlideshowMp4Tests
             // With a zero hold, the finished MP4's last frame stays until a manual advance.
             delay.Text = "0";
             selected.SelectedIndex = 0;
-            Button("slideshow_start");
+            Click("slideshow_start");
             Wait("Manual MP4 plays through to its end", () => Field<bool>(host, "slideVideoEnded"));
             var finalFrame = preview.Source;
             Pump(.45);
             check("Zero seconds holds the final frame for manual advance",
                 Field<string>(host, "activeSlidePath") == clip && finalFrame is System.Windows.Media.Imaging.WriteableBitmap
                     && finalFrame == preview.Source && !timer.IsEnabled);
-            Button("slideshow_next");
+            Click("slideshow_next");
             Wait("Next replaces a completed MP4 with the still",
                 () => Field<string>(host, "activeSlidePath") == still && Field<IsolatedSlideVideo>(host, "slideVideo") == null
                     && preview.Source is System.Windows.Media.Imaging.BitmapImage);
@@ -134,13 +134,13 @@ internal static class SlideshowMp4Tests
             // Loop Slides wraps from the final PNG back to the leading MP4.
             var loop = (System.Windows.Controls.CheckBox)controls["loop_slides"];
             loop.IsChecked = true;
-            Button("slideshow_next");
+            Click("slideshow_next");
             Wait("Loop wraps from the last still to the first MP4",
                 () => Field<string>(host, "activeSlidePath") == clip && Field<IsolatedSlideVideo>(host, "slideVideo") is not null);
-            string activeClip = Field<IsolatedSlideVideo>(host, "slideVideo").Channel;
-            Button("slideshow_stop");
+            string activeChannel = Field<IsolatedSlideVideo>(host, "slideVideo").Channel;
+            Click("slideshow_stop");
             Wait("Stopping during video startup releases the shared frame channel",
-                () => !ChannelExists(activeClip));
+                () => !ChannelExists(activeChannel));
             check("Cancelled clip does not reopen after Stop",
                 Field<IsolatedSlideVideo>(host, "slideVideo") == null && Field<string>(host, "activeSlidePath") == null
                     && !timer.IsEnabled);
@@ -149,7 +149,7 @@ internal static class SlideshowMp4Tests
             loop.IsChecked = false;
             delay.Text = "1";
             selected.SelectedIndex = 1;
-            Button("slideshow_start");
+            Click("slideshow_start");
             loop.IsChecked = true;
             Wait("Checking Loop Slides during the final timed still automatically wraps to the first MP4",
                 () => Field<string>(host, "activeSlidePath") == clip && Field<IsolatedSlideVideo>(host, "slideVideo") is not null, OpenHold);
@@ -163,17 +163,17 @@ internal static class SlideshowMp4Tests
                     && !Field<bool>(host, "slideAutoAdvance"), 12);
             check("The final still stays visible after looping is turned off",
                 preview.Source is System.Windows.Media.Imaging.BitmapImage && !timer.IsEnabled);
-            Button("slideshow_stop");
+            Click("slideshow_stop");
 
             // Reversing the playlist puts the MP4 last, so its natural end wraps back to the still.
             host.Settings.Slides.Reverse();
             selected.Items.Refresh();
             selected.SelectedIndex = 1;
             loop.IsChecked = true;
-            Button("slideshow_start");
+            Click("slideshow_start");
             Wait("Loop Slides wraps a final MP4 at its natural end",
                 () => Field<string>(host, "activeSlidePath") == still && Field<IsolatedSlideVideo>(host, "slideVideo") == null && timer.IsEnabled);
-            Button("slideshow_stop");
+            Click("slideshow_stop");
         }
         finally
         {
