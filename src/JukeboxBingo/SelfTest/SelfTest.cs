@@ -36,16 +36,16 @@ public static class SelfTest
             "Artist " + n, "Title " + n, 180);
         foreach (var n in new[] { 3, 4, 5 })
         {
-            var output1 = CardSet.Create(tracks, n, 3, 17, true,
+            var created = CardSet.Create(tracks, n, 3, 17, true,
                 "Artist + Title", new Random(19));
-            var path1 = Path.Combine(output, $"cards-{n}.dat");
-            output1.Save(path1);
-            var output2 = CardSet.Load(path1);
+            var datFile = Path.Combine(output, $"cards-{n}.dat");
+            created.Save(datFile);
+            var loaded = CardSet.Load(datFile);
             Check($"{n}×{n} DAT round trip",
-                output2.Cells.SequenceEqual(output1.Cells));
-            Check($"{n}×{n} free space placement", output2.Card(1)
+                loaded.Cells.SequenceEqual(created.Cells));
+            Check($"{n}×{n} free space placement", loaded.Card(1)
                 .Single(c => c.Free).Row == (n == 3 ? 1 : 2));
-            Check($"{n}×{n} track uniqueness", output2.Card(1)
+            Check($"{n}×{n} track uniqueness", loaded.Card(1)
                 .Where(c => !c.Free).Select(c => c.Path).Distinct().Count()
                 == n * n - 1);
             var row = new bool[n * n];
@@ -57,7 +57,7 @@ public static class SelfTest
             Check($"{n}×{n} no implicit winner for removed pattern",
                 !Patterns.Winner(n, "2 Lines (H,V,D)",
                     Enumerable.Repeat(true, n * n).ToArray()));
-            Rendering.Save(Cards.Visual(output2, 1, new Settings
+            Rendering.Save(Cards.Visual(loaded, 1, new Settings
             {
                 CardHeader = "Jukebox Bingo", CardFooter = "Legacy format verification",
                 CardCellFont = 14
