@@ -324,7 +324,7 @@ public static class SelfTest
             Rendering.Save(actual,
                 Path.Combine(output, $"numbered-auto-{per}.png"),
                 (int)actual.Width, (int)actual.Height);
-            var numbers = VisualTreeFind(document.Pages[0].Child).OfType<TextBlock>()
+            var numbers = Descendants(document.Pages[0].Child).OfType<TextBlock>()
                 .Where(t => int.TryParse(t.Text, out _)).ToArray();
             Check($"Auto-fit Bingo numbers use a uniform responsive font for {per} per page",
                 numbers.Length != 0 &&
@@ -354,7 +354,7 @@ public static class SelfTest
         Rendering.Save(manualFont.Pages[0].Child, Path.Combine(output,
             "numbered-manual-font.png"), 1056, 816);
         Check("Bingo explicit font choice remains available",
-            VisualTreeFind(manualFont.Pages[0].Child).OfType<TextBlock>().Where(t =>
+            Descendants(manualFont.Pages[0].Child).OfType<TextBlock>().Where(t =>
                 int.TryParse(t.Text, out _)).All(t => Math.Abs(t.FontSize - 24) < .01));
         Check("Legacy marked Letter B omits unused O column",
             NumberRules.Allowed(new Settings { NumberPattern = "Letter B",
@@ -824,7 +824,7 @@ public static class SelfTest
         };
         var musicPrint = new PrintCardsWindow(musicSettings,
             new Store(Path.Combine(output, "music-print-data")), false);
-        var footerInput = VisualTreeFind((DependencyObject)musicPrint.Content).OfType<TextBox>()
+        var footerInput = Descendants((DependencyObject)musicPrint.Content).OfType<TextBox>()
             .Single(c => c.Name == "text_below");
         Check("Card footer accepts Return and retains two lines",
             footerInput.AcceptsReturn && footerInput.Text.Contains('\n'));
@@ -854,14 +854,14 @@ public static class SelfTest
                 FixedPage.GetTop((FrameworkElement)fullMusic.Pages[0].Child.Children[1]) &&
             FixedPage.GetLeft((FrameworkElement)fullMusic.Pages[0].Child.Children[1]) >
                 FixedPage.GetLeft((FrameworkElement)fullMusic.Pages[0].Child.Children[0]));
-        var footerBlock = VisualTreeFind(fullMusic.Pages[0].Child).OfType<TextBlock>().First(t => t.Text ==
+        var footerBlock = Descendants(fullMusic.Pages[0].Child).OfType<TextBlock>().First(t => t.Text ==
             musicSettings.CardFooter);
         Check("Company and phone share centered full-card footer",
             footerBlock.TextAlignment == TextAlignment.Center &&
             footerBlock.Text.Split('\n').All(line => line == line.Trim()));
         Rendering.Save(fullMusic.Pages[0].Child,
             Path.Combine(output, "jukebox-printed-page.png"), 1056, 816);
-        var printedGrid = VisualTreeFind(fullMusic.Pages[0].Child).OfType<CardGridLines>().First();
+        var printedGrid = Descendants(fullMusic.Pages[0].Child).OfType<CardGridLines>().First();
         Check("Music grid draws complete lines above all cells",
             printedGrid.Cells == 5 && printedGrid.LineWidth == 1 &&
             Grid.GetRowSpan(printedGrid) == 5 &&
@@ -1043,7 +1043,7 @@ public static class SelfTest
             numberDoc.Pages.Count == 2);
         Rendering.Save(numberDoc.Pages[0].Child,
             Path.Combine(output, "numbered-printed-page.png"), 1056, 816);
-        var numberGrid = VisualTreeFind(numberDoc.Pages[0].Child).OfType<CardGridLines>().First();
+        var numberGrid = Descendants(numberDoc.Pages[0].Child).OfType<CardGridLines>().First();
         Check("Numbered card grid overlays six rows and five columns",
             numberGrid.Rows == 6 && numberGrid.Columns == 5 &&
             Grid.GetRowSpan(numberGrid) == 6 &&
@@ -1594,11 +1594,5 @@ public static class SelfTest
                 }
             }
         return (maximumX - minimumX + 1, maximumY - minimumY + 1);
-    }
-    internal static IEnumerable<DependencyObject> VisualTreeFind(DependencyObject root)
-    {
-        yield return root;
-        foreach (var child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>())
-            foreach (var descendant in VisualTreeFind(child)) yield return descendant;
     }
 }
