@@ -252,9 +252,9 @@ public static class SelfTest
             sixNumbered.Pages.Count == 2 &&
             sixNumbered.Pages[0].Child.Children.Count == 6);
         Check("Legacy six-card print columns",
-            FixedPage.GetLeft((FrameworkElement)sixNumbered.Pages[0].Child
+            FixedPage.GetLeft(sixNumbered.Pages[0].Child
                 .Children[2]) > FixedPage.GetLeft(
-                    (FrameworkElement)sixNumbered.Pages[0].Child.Children[0]));
+                    sixNumbered.Pages[0].Child.Children[0]));
         var sixSettings = new NumberCardSettings { PerPage = 6 };
         var sixCards = Cards.NumberedDocument(numbered, sixSettings, 816, 1056)
             .Pages[0].Child;
@@ -262,13 +262,13 @@ public static class SelfTest
             "numbered-six-legacy-layout.png"), 1056, 816);
         Check("Six-card legacy landscape paper", sixCards.Width > sixCards.Height);
         Check("Six-card legacy three across then next row",
-            FixedPage.GetTop((FrameworkElement)sixCards.Children[2]) ==
-                FixedPage.GetTop((FrameworkElement)sixCards.Children[0]) &&
-            FixedPage.GetTop((FrameworkElement)sixCards.Children[3]) >
-                FixedPage.GetTop((FrameworkElement)sixCards.Children[0]));
-        var legacyStack = (StackPanel)((Grid)sixCards.Children[0]).Children
+            FixedPage.GetTop(sixCards.Children[2]) ==
+                FixedPage.GetTop(sixCards.Children[0]) &&
+            FixedPage.GetTop(sixCards.Children[3]) >
+                FixedPage.GetTop(sixCards.Children[0]));
+        var legacyStack = ((Grid)sixCards.Children[0]).Children
             .OfType<StackPanel>().Single();
-        var legacyGrid = (Grid)legacyStack.Children.OfType<Grid>().Single();
+        var legacyGrid = legacyStack.Children.OfType<Grid>().Single();
         Check("Numbered BINGO header is inside six-row grid",
             legacyGrid.RowDefinitions.Count == 6 &&
             legacyGrid.Children.OfType<Border>().Count() == 30);
@@ -502,7 +502,7 @@ public static class SelfTest
         {
             tabs.SelectedItem = tab;
             Rendering.Save((FrameworkElement)host.Content,
-                Path.Combine(output, "host-" + ((object)tab.Header).ToString().Replace(' ', '-') + ".png"),
+                Path.Combine(output, "host-" + tab.Header.ToString().Replace(' ', '-') + ".png"),
                 1180, 780);
             Check("WPF tab rendered: " + tab.Header, tab.Content is not null);
         }
@@ -512,7 +512,7 @@ public static class SelfTest
                 tabs.SelectedItem = tab;
                 var window = (FrameworkElement)host.Content;
                 Rendering.Save(window, Path.Combine(output,
-                    $"host-{size.Item1}-" + ((object)tab.Header).ToString().Replace(' ', '-') + ".png"),
+                    $"host-{size.Item1}-" + tab.Header.ToString().Replace(' ', '-') + ".png"),
                     size.Item1, size.Item2);
                 if (tab.Content is Viewbox viewbox)
                 {
@@ -573,7 +573,7 @@ public static class SelfTest
             Check($"Bingo has 80 equally sized board cells at {size.Item1}",
                 bingoDisplay.Flashboard.Children.Count == 80 &&
                 bingoDisplay.Flashboard.Children.OfType<Border>()
-                    .Select(b => ((TextBlock)((Border)b).Child).FontSize)
+                    .Select(b => ((TextBlock)b.Child).FontSize)
                     .Distinct().Count() == 1);
             Check($"Bingo lower display has three equal columns at {size.Item1}",
                 bingoDisplay.Lower.ColumnDefinitions
@@ -719,7 +719,7 @@ public static class SelfTest
                     alignment.Replace(' ', '-') + ".png"), 1280, 720);
             Check($"Text preserves multiline message and alignment: {alignment}",
                 textAudience.MessageDisplay.Message.Text.Contains('\n') &&
-                ((FrameworkElement)textAudience.MessageDisplay.Message).VerticalAlignment ==
+                textAudience.MessageDisplay.Message.VerticalAlignment ==
                     (alignment.StartsWith("Top") ? VerticalAlignment.Top :
                         alignment.StartsWith("Bottom") ? VerticalAlignment.Bottom :
                         VerticalAlignment.Center));
@@ -850,10 +850,10 @@ public static class SelfTest
             fullMusic.Pages.Count == 3 &&
             fullMusic.Pages[0].Child.Width > fullMusic.Pages[0].Child.Height);
         Check("Jukebox cards are side by side",
-            FixedPage.GetTop((FrameworkElement)fullMusic.Pages[0].Child.Children[0]) ==
-                FixedPage.GetTop((FrameworkElement)fullMusic.Pages[0].Child.Children[1]) &&
-            FixedPage.GetLeft((FrameworkElement)fullMusic.Pages[0].Child.Children[1]) >
-                FixedPage.GetLeft((FrameworkElement)fullMusic.Pages[0].Child.Children[0]));
+            FixedPage.GetTop(fullMusic.Pages[0].Child.Children[0]) ==
+                FixedPage.GetTop(fullMusic.Pages[0].Child.Children[1]) &&
+            FixedPage.GetLeft(fullMusic.Pages[0].Child.Children[1]) >
+                FixedPage.GetLeft(fullMusic.Pages[0].Child.Children[0]));
         var footerBlock = Descendants(fullMusic.Pages[0].Child).OfType<TextBlock>().First(t => t.Text ==
             musicSettings.CardFooter);
         Check("Company and phone share centered full-card footer",
