@@ -463,9 +463,8 @@ public static class SelfTest
             voiceEnds == 2 && fullVoice &&
             calledNumbers.SequenceEqual(new[] { 15, 75 }));
         autoCall.IsChecked = false;
-        var voiceEvidenceReport = voiceEvidence;
         File.WriteAllText(Path.Combine(output, "bingo-eight-second-voice.json"),
-            JsonSerializer.Serialize(voiceEvidenceReport, new JsonSerializerOptions { WriteIndented = true }));
+            JsonSerializer.Serialize(voiceEvidence, new JsonSerializerOptions { WriteIndented = true }));
         voiceHost.Settings.CallAnimation = false;
         ((Button)voiceElements["RBingoCall"])
             .RaiseEvent(new System.Windows.RoutedEventArgs(ButtonBase.ClickEvent));
