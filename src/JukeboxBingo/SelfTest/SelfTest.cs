@@ -1036,7 +1036,7 @@ public static class SelfTest
                 .SequenceEqual(previewedNumberCards) &&
             numberPrintWindow.GeneratedCards.CardNumbers.Count() == 7);
         secondNumberPreview.Close();
-        var numberDoc = numberPrintWindow.PreparePrintDocument(816, 1056);
+        var numberDoc = numberPrintWindow.PreparePrintDocument(paperWidth, paperHeight);
         Check("Numbered printing uses the previewed cards",
             numberPrintWindow.GeneratedCards.Cells.SequenceEqual(previewedNumberCards) &&
             numberDoc.Pages.Count == 2);
@@ -1141,7 +1141,7 @@ public static class SelfTest
                 Path.Combine(output, $"bingo-selector-preview-{per}.png"),
                 (int)liveDocument.Pages[0].Child.Width, (int)liveDocument.Pages[0].Child.Height);
             livePreview.Close();
-            var liveSavedDocument = numberLayoutWindow.PreparePrintDocument(816, 1056);
+            var liveSavedDocument = numberLayoutWindow.PreparePrintDocument(paperWidth, paperHeight);
             Check($"Bingo preview and printing agree for {per} cards per page",
                 liveSavedDocument.Pages[0].Child.Children.Count == per &&
                 (per == 4 ? liveSavedDocument.Pages[0].Child.Height >
@@ -1199,7 +1199,7 @@ public static class SelfTest
         Cards.Numbered(1, 40, true).Save(sequenceFile);
         var nextNumberWindow = new PrintCardsWindow(numberPrintSettings,
             numberPrintStore, true);
-        nextNumberWindow.PreparePrintDocument(816, 1056);
+        nextNumberWindow.PreparePrintDocument(paperWidth, paperHeight);
         Check("Numbered generation never reuses existing validation set numbers",
             nextNumberWindow.GeneratedCards.SetNumber == 41);
         nextNumberWindow.Close();
