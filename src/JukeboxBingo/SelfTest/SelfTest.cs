@@ -1254,13 +1254,13 @@ public static class SelfTest
         var flow = CardSet.Create(tracks, 3, 3, 77, false,
             "Title", new Random(11));
         var flowGame = new GameState { GridSize = 3, Pattern = Patterns.Names[1] };
-        var one = flow.Card(1);
-        flowGame.Played = one.Where(c => c.Row == 0).Take(2)
+        var card1 = flow.Card(1);
+        flowGame.Played = card1.Where(c => c.Row == 0).Take(2)
             .Select(c => c.Path.ToUpperInvariant()).ToHashSet();
         var alerts = CardWatch.Analyze(flow, flowGame);
         Check("Card watch finds one-away patterns case insensitively",
             alerts.Any(a => a.Card == 1 && a.Missing == 1));
-        flowGame.Played.Add(one.Where(c => c.Row == 0).Skip(2).First().Path);
+        flowGame.Played.Add(card1.Where(c => c.Row == 0).Skip(2).First().Path);
         var rankedAlerts = CardWatch.Analyze(flow, flowGame);
         Check("Card watch ranks winners before one-away cards",
             rankedAlerts.First().Missing == 0 &&
