@@ -36,16 +36,16 @@ public static class SelfTest
             "Artist " + n, "Title " + n, 180);
         foreach (var n in new[] { 3, 4, 5 })
         {
-            var output1 = CardSet.Create(tracks, n, 3, 17, true,
+            var created = CardSet.Create(tracks, n, 3, 17, true,
                 "Artist + Title", new Random(19));
-            var path1 = Path.Combine(output, $"cards-{n}.dat");
-            output1.Save(path1);
-            var output2 = CardSet.Load(path1);
+            var datFile = Path.Combine(output, $"cards-{n}.dat");
+            created.Save(datFile);
+            var loaded = CardSet.Load(datFile);
             Check($"{n}×{n} DAT round trip",
-                output2.Cells.SequenceEqual(output1.Cells));
-            Check($"{n}×{n} free space placement", output2.Card(1)
+                loaded.Cells.SequenceEqual(created.Cells));
+            Check($"{n}×{n} free space placement", loaded.Card(1)
                 .Single(c => c.Free).Row == (n == 3 ? 1 : 2));
-            Check($"{n}×{n} track uniqueness", output2.Card(1)
+            Check($"{n}×{n} track uniqueness", loaded.Card(1)
                 .Where(c => !c.Free).Select(c => c.Path).Distinct().Count()
                 == n * n - 1);
             var row = new bool[n * n];
@@ -57,7 +57,7 @@ public static class SelfTest
             Check($"{n}×{n} no implicit winner for removed pattern",
                 !Patterns.Winner(n, "2 Lines (H,V,D)",
                     Enumerable.Repeat(true, n * n).ToArray()));
-            Rendering.Save(Cards.Visual(output2, 1, new Settings
+            Rendering.Save(Cards.Visual(loaded, 1, new Settings
             {
                 CardHeader = "Jukebox Bingo", CardFooter = "Legacy format verification",
                 CardCellFont = 14
@@ -252,9 +252,9 @@ public static class SelfTest
             sixNumbered.Pages.Count == 2 &&
             sixNumbered.Pages[0].Child.Children.Count == 6);
         Check("Legacy six-card print columns",
-            FixedPage.GetLeft((FrameworkElement)sixNumbered.Pages[0].Child
+            FixedPage.GetLeft(sixNumbered.Pages[0].Child
                 .Children[2]) > FixedPage.GetLeft(
-                    (FrameworkElement)sixNumbered.Pages[0].Child.Children[0]));
+                    sixNumbered.Pages[0].Child.Children[0]));
         var sixSettings = new NumberCardSettings { PerPage = 6 };
         var sixCards = Cards.NumberedDocument(numbered, sixSettings, 816, 1056)
             .Pages[0].Child;
@@ -262,13 +262,13 @@ public static class SelfTest
             "numbered-six-legacy-layout.png"), 1056, 816);
         Check("Six-card legacy landscape paper", sixCards.Width > sixCards.Height);
         Check("Six-card legacy three across then next row",
-            FixedPage.GetTop((FrameworkElement)sixCards.Children[2]) ==
-                FixedPage.GetTop((FrameworkElement)sixCards.Children[0]) &&
-            FixedPage.GetTop((FrameworkElement)sixCards.Children[3]) >
-                FixedPage.GetTop((FrameworkElement)sixCards.Children[0]));
-        var legacyStack = (StackPanel)((Grid)sixCards.Children[0]).Children
+            FixedPage.GetTop(sixCards.Children[2]) ==
+                FixedPage.GetTop(sixCards.Children[0]) &&
+            FixedPage.GetTop(sixCards.Children[3]) >
+                FixedPage.GetTop(sixCards.Children[0]));
+        var legacyStack = ((Grid)sixCards.Children[0]).Children
             .OfType<StackPanel>().Single();
-        var legacyGrid = (Grid)legacyStack.Children.OfType<Grid>().Single();
+        var legacyGrid = legacyStack.Children.OfType<Grid>().Single();
         Check("Numbered BINGO header is inside six-row grid",
             legacyGrid.RowDefinitions.Count == 6 &&
             legacyGrid.Children.OfType<Border>().Count() == 30);
@@ -324,7 +324,7 @@ public static class SelfTest
             Rendering.Save(actual,
                 Path.Combine(output, $"numbered-auto-{per}.png"),
                 (int)actual.Width, (int)actual.Height);
-            var numbers = VisualTreeFind(document.Pages[0].Child).OfType<TextBlock>()
+            var numbers = Descendants(document.Pages[0].Child).OfType<TextBlock>()
                 .Where(t => int.TryParse(t.Text, out _)).ToArray();
             Check($"Auto-fit Bingo numbers use a uniform responsive font for {per} per page",
                 numbers.Length != 0 &&
@@ -354,7 +354,7 @@ public static class SelfTest
         Rendering.Save(manualFont.Pages[0].Child, Path.Combine(output,
             "numbered-manual-font.png"), 1056, 816);
         Check("Bingo explicit font choice remains available",
-            VisualTreeFind(manualFont.Pages[0].Child).OfType<TextBlock>().Where(t =>
+            Descendants(manualFont.Pages[0].Child).OfType<TextBlock>().Where(t =>
                 int.TryParse(t.Text, out _)).All(t => Math.Abs(t.FontSize - 24) < .01));
         Check("Legacy marked Letter B omits unused O column",
             NumberRules.Allowed(new Settings { NumberPattern = "Letter B",
@@ -463,9 +463,8 @@ public static class SelfTest
             voiceEnds == 2 && fullVoice &&
             calledNumbers.SequenceEqual(new[] { 15, 75 }));
         autoCall.IsChecked = false;
-        var voiceEvidenceReport = voiceEvidence;
         File.WriteAllText(Path.Combine(output, "bingo-eight-second-voice.json"),
-            JsonSerializer.Serialize(voiceEvidenceReport, new JsonSerializerOptions { WriteIndented = true }));
+            JsonSerializer.Serialize(voiceEvidence, new JsonSerializerOptions { WriteIndented = true }));
         voiceHost.Settings.CallAnimation = false;
         ((Button)voiceElements["RBingoCall"])
             .RaiseEvent(new System.Windows.RoutedEventArgs(ButtonBase.ClickEvent));
@@ -502,7 +501,7 @@ public static class SelfTest
         {
             tabs.SelectedItem = tab;
             Rendering.Save((FrameworkElement)host.Content,
-                Path.Combine(output, "host-" + ((object)tab.Header).ToString().Replace(' ', '-') + ".png"),
+                Path.Combine(output, "host-" + tab.Header.ToString().Replace(' ', '-') + ".png"),
                 1180, 780);
             Check("WPF tab rendered: " + tab.Header, tab.Content is not null);
         }
@@ -512,7 +511,7 @@ public static class SelfTest
                 tabs.SelectedItem = tab;
                 var window = (FrameworkElement)host.Content;
                 Rendering.Save(window, Path.Combine(output,
-                    $"host-{size.Item1}-" + ((object)tab.Header).ToString().Replace(' ', '-') + ".png"),
+                    $"host-{size.Item1}-" + tab.Header.ToString().Replace(' ', '-') + ".png"),
                     size.Item1, size.Item2);
                 if (tab.Content is Viewbox viewbox)
                 {
@@ -573,7 +572,7 @@ public static class SelfTest
             Check($"Bingo has 80 equally sized board cells at {size.Item1}",
                 bingoDisplay.Flashboard.Children.Count == 80 &&
                 bingoDisplay.Flashboard.Children.OfType<Border>()
-                    .Select(b => ((TextBlock)((Border)b).Child).FontSize)
+                    .Select(b => ((TextBlock)b.Child).FontSize)
                     .Distinct().Count() == 1);
             Check($"Bingo lower display has three equal columns at {size.Item1}",
                 bingoDisplay.Lower.ColumnDefinitions
@@ -719,7 +718,7 @@ public static class SelfTest
                     alignment.Replace(' ', '-') + ".png"), 1280, 720);
             Check($"Text preserves multiline message and alignment: {alignment}",
                 textAudience.MessageDisplay.Message.Text.Contains('\n') &&
-                ((FrameworkElement)textAudience.MessageDisplay.Message).VerticalAlignment ==
+                textAudience.MessageDisplay.Message.VerticalAlignment ==
                     (alignment.StartsWith("Top") ? VerticalAlignment.Top :
                         alignment.StartsWith("Bottom") ? VerticalAlignment.Bottom :
                         VerticalAlignment.Center));
@@ -824,7 +823,7 @@ public static class SelfTest
         };
         var musicPrint = new PrintCardsWindow(musicSettings,
             new Store(Path.Combine(output, "music-print-data")), false);
-        var footerInput = VisualTreeFind((DependencyObject)musicPrint.Content).OfType<TextBox>()
+        var footerInput = Descendants((DependencyObject)musicPrint.Content).OfType<TextBox>()
             .Single(c => c.Name == "text_below");
         Check("Card footer accepts Return and retains two lines",
             footerInput.AcceptsReturn && footerInput.Text.Contains('\n'));
@@ -850,18 +849,18 @@ public static class SelfTest
             fullMusic.Pages.Count == 3 &&
             fullMusic.Pages[0].Child.Width > fullMusic.Pages[0].Child.Height);
         Check("Jukebox cards are side by side",
-            FixedPage.GetTop((FrameworkElement)fullMusic.Pages[0].Child.Children[0]) ==
-                FixedPage.GetTop((FrameworkElement)fullMusic.Pages[0].Child.Children[1]) &&
-            FixedPage.GetLeft((FrameworkElement)fullMusic.Pages[0].Child.Children[1]) >
-                FixedPage.GetLeft((FrameworkElement)fullMusic.Pages[0].Child.Children[0]));
-        var footerBlock = VisualTreeFind(fullMusic.Pages[0].Child).OfType<TextBlock>().First(t => t.Text ==
+            FixedPage.GetTop(fullMusic.Pages[0].Child.Children[0]) ==
+                FixedPage.GetTop(fullMusic.Pages[0].Child.Children[1]) &&
+            FixedPage.GetLeft(fullMusic.Pages[0].Child.Children[1]) >
+                FixedPage.GetLeft(fullMusic.Pages[0].Child.Children[0]));
+        var footerBlock = Descendants(fullMusic.Pages[0].Child).OfType<TextBlock>().First(t => t.Text ==
             musicSettings.CardFooter);
         Check("Company and phone share centered full-card footer",
             footerBlock.TextAlignment == TextAlignment.Center &&
             footerBlock.Text.Split('\n').All(line => line == line.Trim()));
         Rendering.Save(fullMusic.Pages[0].Child,
             Path.Combine(output, "jukebox-printed-page.png"), 1056, 816);
-        var printedGrid = VisualTreeFind(fullMusic.Pages[0].Child).OfType<CardGridLines>().First();
+        var printedGrid = Descendants(fullMusic.Pages[0].Child).OfType<CardGridLines>().First();
         Check("Music grid draws complete lines above all cells",
             printedGrid.Cells == 5 && printedGrid.LineWidth == 1 &&
             Grid.GetRowSpan(printedGrid) == 5 &&
@@ -1037,13 +1036,13 @@ public static class SelfTest
                 .SequenceEqual(previewedNumberCards) &&
             numberPrintWindow.GeneratedCards.CardNumbers.Count() == 7);
         secondNumberPreview.Close();
-        var numberDoc = numberPrintWindow.PreparePrintDocument(816, 1056);
+        var numberDoc = numberPrintWindow.PreparePrintDocument(paperWidth, paperHeight);
         Check("Numbered printing uses the previewed cards",
             numberPrintWindow.GeneratedCards.Cells.SequenceEqual(previewedNumberCards) &&
             numberDoc.Pages.Count == 2);
         Rendering.Save(numberDoc.Pages[0].Child,
             Path.Combine(output, "numbered-printed-page.png"), 1056, 816);
-        var numberGrid = VisualTreeFind(numberDoc.Pages[0].Child).OfType<CardGridLines>().First();
+        var numberGrid = Descendants(numberDoc.Pages[0].Child).OfType<CardGridLines>().First();
         Check("Numbered card grid overlays six rows and five columns",
             numberGrid.Rows == 6 && numberGrid.Columns == 5 &&
             Grid.GetRowSpan(numberGrid) == 6 &&
@@ -1142,7 +1141,7 @@ public static class SelfTest
                 Path.Combine(output, $"bingo-selector-preview-{per}.png"),
                 (int)liveDocument.Pages[0].Child.Width, (int)liveDocument.Pages[0].Child.Height);
             livePreview.Close();
-            var liveSavedDocument = numberLayoutWindow.PreparePrintDocument(816, 1056);
+            var liveSavedDocument = numberLayoutWindow.PreparePrintDocument(paperWidth, paperHeight);
             Check($"Bingo preview and printing agree for {per} cards per page",
                 liveSavedDocument.Pages[0].Child.Children.Count == per &&
                 (per == 4 ? liveSavedDocument.Pages[0].Child.Height >
@@ -1200,7 +1199,7 @@ public static class SelfTest
         Cards.Numbered(1, 40, true).Save(sequenceFile);
         var nextNumberWindow = new PrintCardsWindow(numberPrintSettings,
             numberPrintStore, true);
-        nextNumberWindow.PreparePrintDocument(816, 1056);
+        nextNumberWindow.PreparePrintDocument(paperWidth, paperHeight);
         Check("Numbered generation never reuses existing validation set numbers",
             nextNumberWindow.GeneratedCards.SetNumber == 41);
         nextNumberWindow.Close();
@@ -1255,13 +1254,13 @@ public static class SelfTest
         var flow = CardSet.Create(tracks, 3, 3, 77, false,
             "Title", new Random(11));
         var flowGame = new GameState { GridSize = 3, Pattern = Patterns.Names[1] };
-        var one = flow.Card(1);
-        flowGame.Played = one.Where(c => c.Row == 0).Take(2)
+        var card1 = flow.Card(1);
+        flowGame.Played = card1.Where(c => c.Row == 0).Take(2)
             .Select(c => c.Path.ToUpperInvariant()).ToHashSet();
         var alerts = CardWatch.Analyze(flow, flowGame);
         Check("Card watch finds one-away patterns case insensitively",
             alerts.Any(a => a.Card == 1 && a.Missing == 1));
-        flowGame.Played.Add(one.Where(c => c.Row == 0).Skip(2).First().Path);
+        flowGame.Played.Add(card1.Where(c => c.Row == 0).Skip(2).First().Path);
         var rankedAlerts = CardWatch.Analyze(flow, flowGame);
         Check("Card watch ranks winners before one-away cards",
             rankedAlerts.First().Missing == 0 &&
@@ -1594,11 +1593,5 @@ public static class SelfTest
                 }
             }
         return (maximumX - minimumX + 1, maximumY - minimumY + 1);
-    }
-    internal static IEnumerable<DependencyObject> VisualTreeFind(DependencyObject root)
-    {
-        yield return root;
-        foreach (var child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>())
-            foreach (var descendant in VisualTreeFind(child)) yield return descendant;
     }
 }
