@@ -19,8 +19,8 @@ public partial class MainWindow : Window
         var dark = gameLog.Background == Brushes.Black;
         var background = dark ? Brushes.White : Brushes.Black;
         var foreground = dark ? Brushes.Black : Brushes.White;
-        if (legacyControls["DoubleBufferedTableLayoutPanel6"] is Grid buzzers)
-            buzzers.Background = background;
+        if (legacyControls["DoubleBufferedTableLayoutPanel6"] is Grid gamePanel)
+            gamePanel.Background = background;
         gameLog.Background = background;
         gameLog.Foreground = foreground;
         songNotes.Background = background;
@@ -45,14 +45,14 @@ public partial class MainWindow : Window
         var casing = Ui.Combo(["As Typed","Upper Case","Lower Case"],"As Typed");
         var background = Ui.Combo(["Black","White","Transparent"],"Black");
         var shadow = Ui.Check("Shadow", false); var glow = Ui.Check("Glow", false);
-        string fg="White",sc="Black",gc="White";
+        string fg="White",shadowColor="Black",glowColor="White";
         Action update=()=>{
             preview.Text=editor.Text.LegacyCase(casing.SelectedItem?.ToString()??"As Typed");
             preview.HorizontalAlignment=align.SelectedIndex%3==0?HorizontalAlignment.Left:align.SelectedIndex%3==2?HorizontalAlignment.Right:HorizontalAlignment.Center;
             preview.TextAlignment=align.SelectedIndex%3==0?TextAlignment.Left:align.SelectedIndex%3==2?TextAlignment.Right:TextAlignment.Center;
             preview.VerticalAlignment=align.SelectedIndex<3?VerticalAlignment.Top:align.SelectedIndex<6?VerticalAlignment.Center:VerticalAlignment.Bottom;
             preview.Foreground=Ui.Brush(fg); container.Background=background.SelectedIndex==0?Brushes.Black:background.SelectedIndex==1?Brushes.White:Brushes.Transparent;
-            preview.Effect=shadow.IsChecked==true?new System.Windows.Media.Effects.DropShadowEffect{ Color=Ui.Color(sc), BlurRadius=12, ShadowDepth=6 }:glow.IsChecked==true?new System.Windows.Media.Effects.DropShadowEffect{ Color=Ui.Color(gc), BlurRadius=16, ShadowDepth=0 }:null;
+            preview.Effect=shadow.IsChecked==true?new System.Windows.Media.Effects.DropShadowEffect{ Color=Ui.Color(shadowColor), BlurRadius=12, ShadowDepth=6 }:glow.IsChecked==true?new System.Windows.Media.Effects.DropShadowEffect{ Color=Ui.Color(glowColor), BlurRadius=16, ShadowDepth=0 }:null;
         };
         map["CButton_slide_image"]=Ui.Button("Make a Image Slide", CreateImageSlide);
         map["CButton_message_image"]=Ui.Button("Make a Text Slide", CreateTextSlide);
@@ -60,8 +60,8 @@ public partial class MainWindow : Window
         map["alignment"]=align; map["text_case"]=casing; map["slide_background"]=background;
         map["textslide_shadow"]=shadow; map["textslide_glow"]=glow; map["Label120"]=container;
         map["slide_text_fore_color"]=ColorButton(fg,c=>{fg=c;update();});
-        map["slide_text_shadow_color"]=ColorButton(sc,c=>{sc=c;update();});
-        map["slide_text_glow_color"]=ColorButton(gc,c=>{gc=c;update();});
+        map["slide_text_shadow_color"]=ColorButton(shadowColor,c=>{shadowColor=c;update();});
+        map["slide_text_glow_color"]=ColorButton(glowColor,c=>{glowColor=c;update();});
         map["slide_save"]=Ui.Button("Create Graphic", SaveTextGraphic);
         editor.TextChanged+=(_,_)=>update(); align.SelectionChanged+=(_,_)=>update(); casing.SelectionChanged+=(_,_)=>update(); background.SelectionChanged+=(_,_)=>update();
         shadow.Click+=(_,_)=>{ glow.IsChecked=false; update(); }; glow.Click+=(_,_)=>{ shadow.IsChecked=false;update();}; update();
