@@ -333,29 +333,29 @@ public partial class MainWindow : Window
         foreach (TabItem tab in tabs.Items) tab.Style = (Style)modernTheme["NavTab"];
         tabs.BorderThickness = new Thickness(0);
         tabs.Margin = new Thickness(0, 4, 0, 0);
-        Panel speedPanel = (Panel)size.Parent;
+        Panel sizePanel = (Panel)size.Parent;
         int column = Grid.GetColumn(size), row = Grid.GetRow(size);
         int columnSpan = Grid.GetColumnSpan(size), rowSpan = Grid.GetRowSpan(size);
-        speedPanel.Children.Remove(size);
+        sizePanel.Children.Remove(size);
         StackPanel controls = new() { Margin = size.Margin };
         Grid.SetColumn(controls, column); Grid.SetRow(controls, row);
         Grid.SetColumnSpan(controls, columnSpan); Grid.SetRowSpan(controls, rowSpan);
-        var clock = CreateProgressiveControls();
-        clock.Margin = new Thickness(0, 0, 0, 3);
-        controls.Children.Add(clock);
+        var playTypeControl = CreateProgressiveControls();
+        playTypeControl.Margin = new Thickness(0, 0, 0, 3);
+        controls.Children.Add(playTypeControl);
         size.Margin = new Thickness(0);
         controls.Children.Add(size);
-        speedPanel.Children.Add(controls);
-        var musicTemplate = LegacyPages["Jukebox Bingo"];
-        var plannedColumn = (Grid)((Border)musicTemplate.Elements["DoubleBufferedTableLayoutPanel7"]).Child;
-        RestorePlaybackTimeControls(plannedColumn, musicTemplate);
-        var songPanel = CreateProgressivePlanControls();
-        songPanel.Margin = new Thickness(6);
-        Grid.SetColumn(songPanel, 1);
-        Grid.SetRow(songPanel, 2);
-        Grid.SetRowSpan(songPanel, 3);
-        plannedColumn.Children.Add(songPanel);
-        AddSongNotes(plannedColumn, musicTemplate);
+        sizePanel.Children.Add(controls);
+        var jukeboxLayout = LegacyPages["Jukebox Bingo"];
+        var setup = (Grid)((Border)jukeboxLayout.Elements["DoubleBufferedTableLayoutPanel7"]).Child;
+        RestorePlaybackTimeControls(setup, jukeboxLayout);
+        var planControls = CreateProgressivePlanControls();
+        planControls.Margin = new Thickness(6);
+        Grid.SetColumn(planControls, 1);
+        Grid.SetRow(planControls, 2);
+        Grid.SetRowSpan(planControls, 3);
+        setup.Children.Add(planControls);
+        AddSongNotes(setup, jukeboxLayout);
         var bingoTemplate = LegacyPages["Bingo"].Elements;
         var control = Ui.Button("Verification Game", () => BeginNumberGame());
         control.Content = new TextBlock
@@ -387,7 +387,7 @@ public partial class MainWindow : Window
             header.Children.Add(modernThemeButton);
             StackPanel music = new() { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
             var musicElements = LegacyPages["Music"].Elements;
-            (string glyph, string tab, string tip)[] transports =
+            (string glyph, string id, string tip)[] transports =
             [
                 ("|◀", "PlayerPrevious", "Previous"), ("▶", "PlayerPlay", "Play"),
                 ("▶|", "PlayerNext", "Next"), ("Ⅱ", "PlayerPause", "Pause"),
@@ -395,7 +395,7 @@ public partial class MainWindow : Window
             ];
             foreach (var item in transports)
             {
-                var source = (System.Windows.Controls.Button)musicElements[item.tab];
+                var source = (System.Windows.Controls.Button)musicElements[item.id];
                 var transport = Ui.Button(item.glyph, () => source.RaiseEvent(new(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)));
                 transport.ToolTip = item.tip; transport.Width = 48; transport.MinHeight = 28; transport.Padding = new Thickness(3);
                 music.Children.Add(transport);
