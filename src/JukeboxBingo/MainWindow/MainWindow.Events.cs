@@ -49,9 +49,9 @@ public partial class MainWindow : Window
             if(ordered.SelectedIndex<0)return;int old=ordered.SelectedIndex,next=old+step; if(next<0||next>=selection.Count)return;
             (selection[old],selection[next])=(selection[next],selection[old]); RefreshOrder(); ordered.SelectedIndex=next;
         }
-        var orderPanel=new StackPanel {Children={new TextBlock {Text="Select two or more patterns",FontSize=17,FontWeight=FontWeights.Bold},available}};
+        var patternPanel=new StackPanel {Children={new TextBlock {Text="Select two or more patterns",FontSize=17,FontWeight=FontWeights.Bold},available}};
         var orderControls=new StackPanel {Children={new TextBlock {Text="Play order",FontSize=17,FontWeight=FontWeights.Bold},ordered,Ui.Row(up,down)}};
-        var form=new Grid();form.ColumnDefinitions.Add(new());form.ColumnDefinitions.Add(new());form.Children.Add(orderPanel);Grid.SetColumn(orderControls,1);form.Children.Add(orderControls);
+        var form=new Grid();form.ColumnDefinitions.Add(new());form.ColumnDefinitions.Add(new());form.Children.Add(patternPanel);Grid.SetColumn(orderControls,1);form.Children.Add(orderControls);
         var body=Ui.Stack(form,Ui.Row(save,cancel)); body.Margin=new Thickness(16);
         ((ScrollViewer)dialog.Content).Content=body; dialog.Resources=Resources; RefreshOrder(); return dialog;
     }

@@ -130,9 +130,9 @@ using System.Reflection; using System.Windows; using System.Windows.Controls; us
 
  void CleanTieBreakerControls()
  {
- var pages=LegacyPages["TieBreaker"].Elements;
- ((UIElement)pages["tb_music_DoubleBufferedTableLayoutPanel59"]).Visibility=Visibility.Collapsed;
- foreach(var i in Enumerable.Range(1,6))((UIElement)pages["tb_style_"+i]).Visibility=Visibility.Collapsed;
+ var page=LegacyPages["TieBreaker"].Elements;
+ ((UIElement)page["tb_music_DoubleBufferedTableLayoutPanel59"]).Visibility=Visibility.Collapsed;
+ foreach(var i in Enumerable.Range(1,6))((UIElement)page["tb_style_"+i]).Visibility=Visibility.Collapsed;
  }
 
  void BuildLaptopHome()

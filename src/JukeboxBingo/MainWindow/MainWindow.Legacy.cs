@@ -42,7 +42,7 @@ public partial class MainWindow
                     foreach(var n in new[]{"rbingo_newgame","New Game","RBingoCall","Call","RBingoClaim","Claim","ShowRBingo","Show","rbingo_close_shown","Close Display","rbingo_quit","Quit"}.Chunk(2))map[n[0]]=legacyControls[n[1]];
                     map["DoubleBufferedTableLayoutPanel_flashboard"]=hostBoard;map["RBingoLastcalled"]=numberLast;map["RBingoCount"]=numberedCount!;
                     map["rbingo_called_numbers"]=numberedHistory!;map["TableLayoutBingoPattern"]=numberPattern!;map["RBingoAuto_checkBox"]=autoCall;
-                    map["RBingo_NumericUpDown"]=callDelay;var np=Ui.Combo(NumberPatterns.Values.Keys,Settings.NumberPattern,180);np.SelectionChanged+=(_,_)=>{Settings.NumberPattern=np.SelectedItem!.ToString()!;RefillRemainingNumbers();DrawNumbers();};map["RBingo_patterns"]=np;
+                    map["RBingo_NumericUpDown"]=callDelay;var patternBox=Ui.Combo(NumberPatterns.Values.Keys,Settings.NumberPattern,180);patternBox.SelectionChanged+=(_,_)=>{Settings.NumberPattern=patternBox.SelectedItem!.ToString()!;RefillRemainingNumbers();DrawNumbers();};map["RBingo_patterns"]=patternBox;
                     map["RBingo_animate_calls_checkbox"]=Option("Animate Calls",Settings.CallAnimation,v=>Settings.CallAnimation=v);
                     map["RBingo_animate_calls_delay"]=NumberOption(Settings.AnimationSeconds,v=>Settings.AnimationSeconds=v,0,30);
                     map["rbingo_playsounds"]=Option("Sound Effects",Settings.SoundEffects,v=>Settings.SoundEffects=v);
@@ -88,7 +88,7 @@ public partial class MainWindow
                     var tieStart=Ui.Button("Start",()=>{if(tieTimer.IsEnabled)originalStop.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));else{originalStart.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));((Button)legacyControls["tb_start"]).Content="Stop";}});map["tb_start"]=tieStart;map["tb_closedisplay"]=Ui.Button("Close Display",()=>{HideAudience();tieFlashTimer.Stop();tieValue.Text=tieResult;});
                     map["GLabel1"]=tieValue;map["tb_flash"]=checks[1];map["tb_loop_combo"]=combos[1];map["tb_instant_stop_combo"]=combos[2];map["tb_slow_stop_combo"]=combos[3];
                     map["tb_stop_slowly"]=Radio("Stop Slowly","tie-stop",checks[0].IsChecked==true,()=>{checks[0].IsChecked=true;Settings.TieSlowStop=true;});map["tb_stop_instantly"]=Radio("Stop Instantly","tie-stop",checks[0].IsChecked!=true,()=>{checks[0].IsChecked=false;Settings.TieSlowStop=false;});
-                    foreach(var by in new[]{"light","dark"}){string style=by=="light"?"Light":"Dark";map["tb_style_"+by]=Radio(style,"tie-style",Settings.TieStyle==style,()=>{Settings.TieStyle=style;combos[0].SelectedItem=style;});}
+                    foreach(var shade in new[]{"light","dark"}){string style=shade=="light"?"Light":"Dark";map["tb_style_"+shade]=Radio(style,"tie-style",Settings.TieStyle==style,()=>{Settings.TieStyle=style;combos[0].SelectedItem=style;});}
                     map["tb_run_fore_color"]=ColorButton(inputs[0].Text,v=>{Settings.TieRunColor=v;inputs[0].Text=v;});map["tb_end_fore_color"]=ColorButton(inputs[1].Text,v=>{Settings.TieEndColor=v;inputs[1].Text=v;});
                     foreach(var n in new[]{"tb_music_play","Music Play","tb_music_next","Music Next","tb_music_pause","Music Pause","tb_music_stop","Music Stop"}.Chunk(2))map[n[0]]=legacyControls[n[1]];break;
                 case "Music Validate":
@@ -101,7 +101,7 @@ public partial class MainWindow
             var layout=new LegacyLayout(map,"legacy-layout.json");var root=layout.Build(rootNames[i]);
             root.Margin=new(0);root.HorizontalAlignment=HorizontalAlignment.Stretch;
             root.VerticalAlignment=VerticalAlignment.Stretch;root.Width=1256;root.Height=653;
-            if(i==0&&root is Grid music){string bg=System.IO.Path.Combine(AppContext.BaseDirectory,"Assets","TabPage0.BackgroundImage.png");if(System.IO.File.Exists(bg))music.Background=new ImageBrush(Ui.Bitmap(bg)){Stretch=Stretch.Uniform};}
+            if(i==0&&root is Grid home){string bg=System.IO.Path.Combine(AppContext.BaseDirectory,"Assets","TabPage0.BackgroundImage.png");if(System.IO.File.Exists(bg))home.Background=new ImageBrush(Ui.Bitmap(bg)){Stretch=Stretch.Uniform};}
             if(title=="Bingo"){var lower=(Grid)layout.Elements["DoubleBufferedTableLayoutPanel40"];var button=Ui.Button("Bingo Settings",()=>CreateNumberSettings().ShowDialog());button.Margin=new(3);button.FontSize=18;button.FontWeight=FontWeights.Bold;Grid.SetColumn(button,5);Grid.SetRow(button,4);lower.Children.Add(button);layout.Elements["BingoSettings"]=button;foreach(var pair in map.Where(p=>p.Value is Button&&p.Key.StartsWith("rbingo_")&&(p.Key.EndsWith("fore")||p.Key.EndsWith("background")||p.Key.Contains("selected")))){pair.Value.Width=26;pair.Value.Height=26;}}
             var viewbox=new Viewbox{Child=root,Stretch=Stretch.Uniform,HorizontalAlignment=HorizontalAlignment.Left,VerticalAlignment=VerticalAlignment.Top};item.Content=viewbox;
             LegacyPages[title]=layout;foreach(var pair in layout.Elements)legacyControls[pair.Key]=pair.Value;
