@@ -131,8 +131,8 @@ using System.Reflection; using System.Windows; using System.Windows.Controls; us
  void CleanTieBreakerControls()
  {
  var page=LegacyPages["TieBreaker"].Elements;
- ((UIElement)page["tb_music_DoubleBufferedTableLayoutPanel59"]).Visibility=Visibility.Collapsed;
- foreach(var i in Enumerable.Range(1,6))((UIElement)page["tb_style_"+i]).Visibility=Visibility.Collapsed;
+ page["tb_music_DoubleBufferedTableLayoutPanel59"].Visibility=Visibility.Collapsed;
+ foreach(var i in Enumerable.Range(1,6))page["tb_style_"+i].Visibility=Visibility.Collapsed;
  }
 
  void BuildLaptopHome()
