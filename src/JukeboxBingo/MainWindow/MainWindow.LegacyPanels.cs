@@ -10,17 +10,16 @@ public partial class MainWindow
 {
     public Window CreateLegacyBingoOptions()
     {
-        var settings = Settings;
-        settings.GameArtistColor ??= settings.Foreground;
+        Settings.GameArtistColor ??= Settings.Foreground;
         var map = new Dictionary<string, FrameworkElement>();
         var dialog = new Window { Title = "Bingo Options", Width = 1061, Height = 644, Owner = IsVisible ? this : null, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         LegacyLayout layout = null!;
         var folder = Ui.Input(Settings.BingoFolder, 180); folder.LostKeyboardFocus += (_, _) => Guard(() => { Settings.BingoFolder = folder.Text; Save(); }); map["TextBox1"] = folder;
         map["Button2"] = Ui.Button("...", () => Guard(() => new WinForms.FolderBrowserDialog { Description = "Select Bingo Music Folder", ShowNewFolderButton = true, SelectedPath = folder.Text }.TryClosed(d => { folder.Text = d.SelectedPath; Settings.BingoFolder = d.SelectedPath; Save(); })));
-        var cue = LegacySlider(map, "TrackBar_startsongpercent", Settings.StartPercent, 0, 80, "Label_startsongpercent", " %", v => Settings.StartPercent = v);
-        var clip = LegacySlider(map, "TrackBar_playsongforseconds", Settings.ClipSeconds, 5, 60, "Label_playsongforseconds", " seconds", v => Settings.ClipSeconds = v);
-        var fi = LegacySlider(map, "TrackBar_fadein", Settings.FadeInSeconds, 1, 5, "Label_fadeinseconds", " seconds", v => Settings.FadeInSeconds = v);
-        var fo = LegacySlider(map, "TrackBar_fadeout", Settings.FadeOutSeconds, 1, 5, "Label_fadeoutseconds", " seconds", v => Settings.FadeOutSeconds = v);
+        LegacySlider(map, "TrackBar_startsongpercent", Settings.StartPercent, 0, 80, "Label_startsongpercent", " %", v => Settings.StartPercent = v);
+        LegacySlider(map, "TrackBar_playsongforseconds", Settings.ClipSeconds, 5, 60, "Label_playsongforseconds", " seconds", v => Settings.ClipSeconds = v);
+        LegacySlider(map, "TrackBar_fadein", Settings.FadeInSeconds, 1, 5, "Label_fadeinseconds", " seconds", v => Settings.FadeInSeconds = v);
+        LegacySlider(map, "TrackBar_fadeout", Settings.FadeOutSeconds, 1, 5, "Label_fadeoutseconds", " seconds", v => Settings.FadeOutSeconds = v);
         CheckBox random = Option("", Settings.RandomStart, v => Settings.RandomStart = v);
         CheckBox fadeIn = Option("", Settings.FadeIn, v => Settings.FadeIn = v), fadeOut = Option("", Settings.FadeOut, v => Settings.FadeOut = v);
         map["CheckBox_randomstartposition"] = random; map["CheckBox_autofadeinenabled"] = fadeIn; map["CheckBox_autofadeoutenabled"] = fadeOut;

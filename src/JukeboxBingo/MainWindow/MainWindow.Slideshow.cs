@@ -447,7 +447,6 @@ public partial class MainWindow : Window
     {
         if (modernTheme is null) return;
         Brush page = (Brush)modernTheme["PageBrush"], panel = (Brush)modernTheme["PanelBrush"], ink = (Brush)modernTheme["TextBrush"];
-        HashSet<DependencyObject> seen = [];
-        var pass = new ThemePass { seen = seen, page = page, panel = panel, ink = ink }; ApplyTheme(surface, false, false, ref pass);
+        var pass = new ThemePass { seen = [], page = page, panel = panel, ink = ink }; ApplyTheme(surface, false, false, ref pass);
     }
 }
