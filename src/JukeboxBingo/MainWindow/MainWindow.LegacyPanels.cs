@@ -15,7 +15,7 @@ public partial class MainWindow
         var dialog = new Window { Title = "Bingo Options", Width = 1061, Height = 644, Owner = IsVisible ? this : null, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         LegacyLayout layout = null!;
         var folder = Ui.Input(Settings.BingoFolder, 180); folder.LostKeyboardFocus += (_, _) => Guard(() => { Settings.BingoFolder = folder.Text; Save(); }); map["TextBox1"] = folder;
-        map["Button2"] = Ui.Button("...", () => Guard(() => new WinForms.FolderBrowserDialog { Description = "Select Bingo Music Folder", ShowNewFolderButton = true, SelectedPath = folder.Text }.TryClosed(d => { folder.Text = d.SelectedPath; Settings.BingoFolder = d.SelectedPath; Save(); })));
+        map["Button2"] = Ui.Button("...", () => Guard(() => new WinForms.FolderBrowserDialog { Description = "Select Bingo Music Folder", ShowNewFolderButton = true, SelectedPath = folder.Text }.UseIfAccepted(d => { folder.Text = d.SelectedPath; Settings.BingoFolder = d.SelectedPath; Save(); })));
         LegacySlider(map, "TrackBar_startsongpercent", Settings.StartPercent, 0, 80, "Label_startsongpercent", " %", v => Settings.StartPercent = v);
         LegacySlider(map, "TrackBar_playsongforseconds", Settings.ClipSeconds, 5, 60, "Label_playsongforseconds", " seconds", v => Settings.ClipSeconds = v);
         LegacySlider(map, "TrackBar_fadein", Settings.FadeInSeconds, 1, 5, "Label_fadeinseconds", " seconds", v => Settings.FadeInSeconds = v);
@@ -167,7 +167,7 @@ public partial class MainWindow
 
 internal static class LegacyDialogExtensions
 {
-    internal static void TryClosed<T>(this T value, Action<T> action) where T : IDisposable
+    internal static void UseIfAccepted<T>(this T value, Action<T> action) where T : IDisposable
     {
         using (value)
         {
