@@ -132,16 +132,3 @@ internal static class PlaybackAdjustmentTests
         finally { host.Close(); }
     }
 }
-
-public static class Rendering
-{
-    public static void Save(FrameworkElement element, string path, int width, int height)
-    {
-        element.Measure(new Size(width, height)); element.Arrange(new Rect(0, 0, width, height));
-        element.UpdateLayout();
-        var bmp = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
-        bmp.Render(element);
-        var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(bmp));
-        using var stream = File.Create(path); encoder.Save(stream);
-    }
-}
