@@ -99,20 +99,20 @@ public static class Cards
         if (width < height) (width, height) = (height, width);
         var document = new FixedDocument();
         document.DocumentPaginator.PageSize = new Size(width, height);
-        var pairs = set.OrderedCards().OrderBy(cardCells => cardCells[0].Card).ToArray();
-        double cellWidth = 24 + settings.PrintTopMargin * 0.96,
-               cellHeight = 24,
+        var cards = set.OrderedCards().OrderBy(cardCells => cardCells[0].Card).ToArray();
+        double top = 24 + settings.PrintTopMargin * 0.96,
+               left = 24,
                gap = 20,
-               cardWidth = (width - cellHeight * 2 - settings.PrintRightMargin * 0.96 - gap) / 2,
-               cardHeight = height - cellWidth - 24;
-        for (var index = 0; index < pairs.Length; index += 2)
+               cardWidth = (width - left * 2 - settings.PrintRightMargin * 0.96 - gap) / 2,
+               cardHeight = height - top - 24;
+        for (var index = 0; index < cards.Length; index += 2)
         {
             var page = new FixedPage { Width = width, Height = height, Background = Brushes.White };
-            for (var slot = 0; slot < 2 && index + slot < pairs.Length; slot++)
+            for (var slot = 0; slot < 2 && index + slot < cards.Length; slot++)
             {
-                var visual = JukeboxVisual(set, pairs[index + slot][0].Card, settings, cardWidth, cardHeight, promoImage, pairs[index + slot]);
-                FixedPage.SetLeft(visual, cellHeight + slot * (cardWidth + gap));
-                FixedPage.SetTop(visual, cellWidth);
+                var visual = JukeboxVisual(set, cards[index + slot][0].Card, settings, cardWidth, cardHeight, promoImage, cards[index + slot]);
+                FixedPage.SetLeft(visual, left + slot * (cardWidth + gap));
+                FixedPage.SetTop(visual, top);
                 page.Children.Add(visual);
             }
             document.Pages.Add(new PageContent { Child = page });
@@ -177,14 +177,14 @@ public static class Cards
         double left = 24, top = 20 + settings.TopMargin * .96, gap = 24, rowGap = 10,
             cardWidth = (width - left * 2 - settings.RightMargin * .96 - gap * (columns - 1)) / columns,
             cardHeight = (height - top - 20 - rowGap * (rows - 1)) / rows;
-        var pairs = set.Cells.GroupBy(c => c.Card).ToDictionary(g => g.Key, g => g.OrderBy(c => c.Row).ThenBy(c => c.Column).ToArray());
-        var cards = pairs.Keys.Order().ToArray();
+        var cellsByCard = set.Cells.GroupBy(c => c.Card).ToDictionary(g => g.Key, g => g.OrderBy(c => c.Row).ThenBy(c => c.Column).ToArray());
+        var cards = cellsByCard.Keys.Order().ToArray();
         for (int page = 0; page < cards.Length; page += perPage)
         {
             var fixedPage = new FixedPage { Width = width, Height = height, Background = Brushes.White };
             for (int slot = 0; slot < perPage && page + slot < cards.Length; slot++)
             {
-                var visual = NumberedVisual(set, cards[page + slot], settings, cardWidth, cardHeight, pairs[cards[page + slot]]);
+                var visual = NumberedVisual(set, cards[page + slot], settings, cardWidth, cardHeight, cellsByCard[cards[page + slot]]);
                 FixedPage.SetLeft(visual, left + slot % columns * (cardWidth + gap));
                 FixedPage.SetTop(visual, top + slot / columns * (cardHeight + rowGap));
                 fixedPage.Children.Add(visual);
