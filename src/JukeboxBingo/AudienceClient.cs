@@ -7,7 +7,7 @@ using JukeboxBingo.Core;
 
 namespace JukeboxBingo.Wpf;
 
-// The operator side of the audience display process (001 App): one wire-JSON line per command
+// The operator side of the audience display process (JukeboxBingo.Audience): one wire-JSON line per command
 // over a named pipe, replies raised as events on the dispatcher that created the client.
 public sealed class AudienceClient : IDisposable
 {
