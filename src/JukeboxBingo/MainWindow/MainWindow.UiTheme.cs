@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -16,7 +15,7 @@ public partial class MainWindow {
         public Brush ink;
     }
 
-    private void ApplyTheme(FrameworkElement item, [Optional, DefaultParameterValue(false)] bool inButton, [Optional, DefaultParameterValue(false)] bool inCombo, ref ThemePass theme) {
+    private void ApplyTheme(FrameworkElement item, bool inButton, bool inCombo, ref ThemePass theme) {
         if (!theme.seen.Add(item)
             || item == hostBoard || item == numberPattern || item == hostPattern || item == videoPreview
             || item is TextMessageDisplay or FixedPage or DocumentViewer || item is Button picker && picker.ToolTip as string == "Choose color")
