@@ -107,7 +107,7 @@ public class AudienceWindow : Window
         videoCaptionText.Effect = message.Settings.GameTextShadow ? new System.Windows.Media.Effects.DropShadowEffect { Color = ((SolidColorBrush)Ui.Brush(message.Settings.GameShadowColor)).Color, BlurRadius = 6, ShadowDepth = 8 } : null;
         videoCaptionBacking.Visibility = string.IsNullOrWhiteSpace(videoCaptionText.Value) ? Visibility.Collapsed : Visibility.Visible;
         videoCaptionLayer.Visibility = Visibility.Visible;
-        Grid.SetColumn(videoCaptionBacking, message.ShowPattern != false ? 1 : 0);
+        Grid.SetColumn(videoCaptionBacking, message.ShowPattern ? 1 : 0);
         Grid.SetColumnSpan(videoCaptionBacking, message.ShowPattern ? 1 : 2);
     }
 
