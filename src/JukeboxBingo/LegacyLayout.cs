@@ -104,7 +104,7 @@ public sealed class LegacyLayout
             cc.MinHeight = cc.MinWidth = 0; cc.Padding = new(1);
             if (n.TryGetProperty("font", out var f))
             {
-                cc.FontFamily = new(String(n, "unused", f[0].GetString()!));
+                cc.FontFamily = new(f[0].GetString()!);
                 cc.FontSize = f[1].GetDouble() * 96.0 / 72.0;
                 cc.FontWeight = f[2].GetString() == "Bold" ? FontWeights.Bold : FontWeights.Normal;
             }
