@@ -24,7 +24,7 @@ public partial class MainWindow : Window
         foreach(var name in ProgressivePlay.AvailablePatterns)
         {
             var check=new CheckBox {Content=name,Margin=new Thickness(5),FontSize=16};
-            check.Click+=(_,_)=>{selection=checks.Where(item=>item.Value.IsChecked==true).Select(item=>item.Key).ToList();RefreshOrder();};
+            check.Click+=(_,_)=>{if(check.IsChecked!=true)selection.Remove(name);else if(!selection.Contains(name))selection.Add(name);RefreshOrder();};
             checks[name]=check; available.Children.Add(check);
         }
         var up=Ui.Button("Move Up",()=>Move(-1));
