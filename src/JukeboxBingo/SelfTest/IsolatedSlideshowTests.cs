@@ -70,7 +70,7 @@ static class IsolatedSlideshowTests
         using var music = new Audio { Loop = true };
         music.Play(Path.Combine(Path.GetDirectoryName(output)!, "fixture-audio.mp3"),
             new Settings { Volume = 0 }, false);
-        heartbeat.Start();
+        heartbeatWatch.Restart(); heartbeat.Start();
         try
         {
             for (var cycle = 0; cycle < 2; cycle++)
