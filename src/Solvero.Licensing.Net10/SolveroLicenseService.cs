@@ -178,7 +178,7 @@ internal sealed class SolveroUpdateDownloadDialog : Window
             DialogResult = true;
             Close();
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (_cancellation.IsCancellationRequested)
         {
             TryDelete(partialPath);
             _downloadFinished = true;
