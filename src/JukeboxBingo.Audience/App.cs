@@ -76,7 +76,8 @@ public sealed class App : System.Windows.Application
             {
                 try
                 {
-                    if (Process.GetProcessById(parent).HasExited)
+                    using Process process = Process.GetProcessById(parent);
+                    if (process.HasExited)
                     {
                         Shutdown();
                     }
