@@ -29,6 +29,7 @@ static class IsolatedSlideshowTests
         var owned = new List<(int Id, DateTime Started)>();
         long peakHost = 0, peakWorker = 0;
         double largestUiGap = 0;
+        bool finished = false;
         var heartbeatWatch = Stopwatch.StartNew();
         var heartbeat = new System.Windows.Threading.DispatcherTimer
         { Interval = TimeSpan.FromMilliseconds(25) };
@@ -178,6 +179,7 @@ static class IsolatedSlideshowTests
             Check("The test host did not load VLC for its silent slideshow",
                 !Process.GetCurrentProcess().Modules.Cast<ProcessModule>().Any(module =>
                     module.ModuleName.Equals("libvlc.dll", StringComparison.OrdinalIgnoreCase)));
+            finished = true;
         }
         finally
         {
@@ -186,7 +188,7 @@ static class IsolatedSlideshowTests
             File.WriteAllText(Path.Combine(output, "isolated-slideshow.json"),
                 JsonSerializer.Serialize(new
                 {
-                    passed = checks.All(item => (bool)item.GetType().GetProperty("passed")!.GetValue(item)!),
+                    passed = finished && checks.All(item => (bool)item.GetType().GetProperty("passed")!.GetValue(item)!),
                     checks = checks.Count,
                     peakHostPrivateMb = peakHost / 1048576.0,
                     peakWorkerPrivateMb = peakWorker / 1048576.0,
